@@ -279,7 +279,7 @@ namespace ElteRel.Audio
             float dt = Time.unscaledDeltaTime;
 
             if (!ship && game) ship = game.GetComponent<PirateShipEvent>();
-            bool sail = ship && ship.State != PirateShipEvent.Phase.Gone;
+            bool sail = ship && ship.State != PirateShipEvent.Phase.Away;
             // Called every frame while the ship is not Gone.
             if (sail) MusicPlayer.HoldTheme("pirate", 2.5f);
             if (shipSource && library.shipCreak.IsSet)

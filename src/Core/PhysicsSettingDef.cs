@@ -16,7 +16,7 @@ namespace ElteRel.Core {
       this.get = get; this.set = set; this.format = format; Help = help;
       // Visual settings redraw, Shot settings wait for the next shot, the two friction ids apply
       // immediately, and everything else waits for the next contact.
-      Timing = group == SettingGroup.Visual ? SettingTiming.VisualRedraw : group == SettingGroup.Shot ? SettingTiming.NextShot : id == "rollingFriction" || id == "slidingFriction" ? SettingTiming.Immediate : SettingTiming.NextContact;
+      Timing = group == SettingGroup.Visual ? SettingTiming.Visual : group == SettingGroup.Shot ? SettingTiming.NextShot : id == "rollingFriction" || id == "slidingFriction" ? SettingTiming.Immediate : SettingTiming.NextContact;
     }
 
     public readonly string Id, Label, Unit, Help;

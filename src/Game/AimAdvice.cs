@@ -30,7 +30,7 @@ namespace ElteRel.Game
                 // Only illegal aims get here, so an illegal 8 means either no group is assigned
                 // yet or the group is not cleared.
                 if (firstBall == 8)
-                    return eightBall.GroupOf(player) == EightBallRules.Group.None ? EightOpenTable : EightNotYet;
+                    return eightBall.GroupOf(player) == BallGroup.None ? EightOpenTable : EightNotYet;
                 // Once the group is cleared, any non-8 ball is illegal, so the advice points at
                 // the 8.
                 return eightBall.GroupCleared(game, player) ? HitTheEight : HitYourGroup;

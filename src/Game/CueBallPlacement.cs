@@ -21,7 +21,7 @@ namespace ElteRel.Game
             float headStringX, IReadOnlyList<PocketInfo> pockets,
             IReadOnlyList<Vector2> otherBalls)
         {
-            if (zone == BallInHandZone.NotAllowed) return PlacementVerdict.NotAllowed;
+            if (zone == BallInHandZone.None) return PlacementVerdict.NotAllowed;
             // NaN fails every comparison below, so without this test it would come out Valid.
             if (!float.IsFinite(p.x) || !float.IsFinite(p.y)) return PlacementVerdict.OffTable;
 

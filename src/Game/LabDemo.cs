@@ -15,7 +15,7 @@ namespace ElteRel.Game
         public PoolGameManager game;
         public LabDemoKind kind = LabDemoKind.Straight;
         [Range(0.1f, 1f)] public float power = 0.85f;
-        public ShotSpin spin = ShotSpin.Natural;
+        public ShotSpin spin = ShotSpin.None;
 
         [Tooltip("Replay automatically once the balls stop.")]
         public bool autoReplay = true;
@@ -165,7 +165,7 @@ namespace ElteRel.Game
             // Collisions from shots this demo did not start are ignored.
             if (!running) return;
             // Every collision that isn't ball-to-ball is counted as a cushion hit.
-            if (c.Kind == CollisionKind.BallBall) ballContacts++; else cushionHits++;
+            if (c.Kind == CollisionKind.Ball) ballContacts++; else cushionHits++;
         }
 
         private void OnPocket(BallPocketedInfo p)

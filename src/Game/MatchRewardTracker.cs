@@ -111,7 +111,7 @@ namespace ElteRel.Game
         private int BallsLeftFor(int player)
         {
             // The count is zero when the rules expose no HUD or the player's group is still Open.
-            if (!(game.Rules is IRulesHud hud) || hud.GroupOf(player) == BallGroup.Open) return 0;
+            if (!(game.Rules is IRulesHud hud) || hud.GroupOf(player) == BallGroup.None) return 0;
             var left = hud.BallsLeftFor(game, player);
             if (left == null) return 0;
             int n = 0;

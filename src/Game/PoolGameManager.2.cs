@@ -424,8 +424,8 @@ namespace ElteRel.Game
         public void StartGame(GameMode mode)
         {
             var id = mode == GameMode.VersusBot || mode == GameMode.TwoPlayer
-                ? RulesetId.Carom
-                : RulesetId.Pool;
+                ? RulesetId.EightBall
+                : RulesetId.Practice;
             StartMatch(mode, MatchOptions.Default(id));
         }
 

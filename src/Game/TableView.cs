@@ -73,7 +73,7 @@ namespace ElteRel.Game
             var theme = TableThemes.For(game);
             if (theme?.cloth != null) return theme.cloth;
             // Without a game the shop's cloth is used.
-            return !game || game.Mode != GameMode.VsAI
+            return !game || game.Mode != GameMode.Practice
                 ? Shop.EquippedCloth()
                 : PracticeLocker.Cloth();
         }
@@ -86,7 +86,7 @@ namespace ElteRel.Game
             // A theme supplies its own frame, so no table definition is returned and Build takes
             // the frame from Theme.
             if (TableThemes.For(game) != null) return null;
-            return !game || game.Mode != GameMode.VsAI
+            return !game || game.Mode != GameMode.Practice
                 ? Shop.EquippedTable()
                 : PracticeLocker.Table();
         }

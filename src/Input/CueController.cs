@@ -467,7 +467,7 @@ namespace ElteRel.Input
         public event System.Action<bool, Vector2, Vector2, PlacementVerdict> CueBallPutDown;
 
         /// <summary>A press can pick the cue ball up: the rules have asked for ball in hand, and this one hasn't been confirmed yet.</summary>
-        public bool CanPickUpCueBall => game && game.BallInHand != BallInHand.None && !game.CueBallPlacementConfirmed;
+        public bool CanPickUpCueBall => game && game.BallInHand != BallInHandZone.None && !game.CueBallPlacementConfirmed;
 
         /// <summary>
         /// What a finger's tip covers, in device pixels: from the display
@@ -565,13 +565,13 @@ namespace ElteRel.Input
         {
             var from = PlacementStart;
             var to = PlacementPosition;
-            // A cancel reports Ok, so listeners only see a failing verdict for an attempted
+            // A cancel reports Valid, so listeners only see a failing verdict for an attempted
             // placement.
-            var placingVerdict = place ? PlacementVerdict : PlacementVerdict.Ok;
+            var placingVerdict = place ? PlacementVerdict : PlacementVerdict.Valid;
 
-            // TryPlaceCueBall runs only for a placement with an Ok verdict; everything else
+            // TryPlaceCueBall runs only for a placement with a Valid verdict; everything else
             // releases the held ball.
-            bool confirmed = place && placingVerdict == PlacementVerdict.Ok
+            bool confirmed = place && placingVerdict == PlacementVerdict.Valid
                 && game.TryPlaceCueBall(to);
             if (confirmed) game.ConfirmCueBallPlacement();
             else game.SetCueBallHeld(false);   // cancelled, out of bounds, or - for a scratch - overlapping another ball
@@ -696,7 +696,7 @@ namespace ElteRel.Input
             pullDistance = 0f;
             DoubleTap.Reset();
             // Unconfirmed ball-in-hand: confirm the cue ball where it is.
-            if (game.BallInHand != BallInHand.None && !game.CueBallPlacementConfirmed)
+            if (game.BallInHand != BallInHandZone.None && !game.CueBallPlacementConfirmed)
                 game.ConfirmCueBallPlacement();
             AutoShotsTaken++;
 

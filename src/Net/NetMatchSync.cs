@@ -390,7 +390,7 @@ namespace ElteRel.Net
                 if (Enum.IsDefined(typeof(AbilityEventKind), (int)e.Kind))
                     abilities.MirrorEvent((AbilityEventKind)e.Kind, e.Player, e.Other, cat.Ability(e.Ability));
             abilities.MirrorBlackHole((BlackHolePhase)m.HolePhase, m.HolePlayer, m.HoleFrom, m.Hole, m.HoleTo,
-                                      handled: m.Handled >= lastRequestSent);
+                                      current: m.Handled >= lastRequestSent);
             abilities.MirrorFire(m.Fire, m.FireCenter, m.FireRadius, m.FireSeed, cat.Ability(m.FireAbility));
             abilities.MirrorFreeze(m.FreezeOwner);
             AbilitySyncsApplied++;
@@ -691,7 +691,7 @@ namespace ElteRel.Net
             receivedSequence = s.Sequence;
             // A state for the shot being played is held behind its motion; any other state flushes playback and is
             // applied at once.
-            if (timeline.Active && s.Rack == playbackRack && s.ShotCount == playbackShot && timeline.Add(msg.Time, s.Balls, hold: true,
+            if (timeline.Active && s.Rack == playbackRack && s.ShotCount == playbackShot && timeline.Add(msg.Time, s.Balls, hasPayload: true,
                                                           new Due { State = msg }))
             {
                 heldStates++;
@@ -847,7 +847,7 @@ namespace ElteRel.Net
             if (!IsHost || fx.Count >= 64) return;
             fx.Add(new NetProtocol.FxEvent
             {
-                Type = c.Kind == CollisionKind.BallBall ? PhysicsEventType.BallBallCollision : PhysicsEventType.BallRailCollision,
+                Type = c.Kind == CollisionKind.Ball ? PhysicsEventType.BallCollision : PhysicsEventType.CushionHit,
                 A = c.Ball, B = c.Other, Speed = c.Speed, Position = c.Position
             });
         }

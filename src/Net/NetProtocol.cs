@@ -494,9 +494,9 @@ namespace ElteRel.Net
             h.Append($"r{game.RackCount}s{game.ShotCount}p{game.CurrentPlayer}{game.State}b{(int)game.BallInHand}");
             if (game.Rules is IRulesHud hud)
                 h.Append($"g{(int)hud.GroupOf(0)}{(int)hud.GroupOf(1)}");
-            // The difficulty is appended only when it isn't Normal, so Normal games add nothing
+            // The difficulty is appended only when it isn't Standard, so Standard games add nothing
             // for it.
-            if (game.Options.FriendLevel != FriendDifficulty.Normal)
+            if (game.Options.FriendLevel != FriendDifficulty.Standard)
                 h.Append($"d{(int)game.Options.FriendLevel}");
             // Include the maze's walk depth when the board has one.
             if (game.TryGetComponent(out TreeMaze maze)) h.Append($"m{maze.Turn}");

@@ -1,5 +1,4 @@
 using UnityEngine;
-using ElteRel.Net.Auth;
 using ElteRel.Progression;
 using ElteRel.Game;
 

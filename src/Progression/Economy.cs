@@ -10,7 +10,7 @@ namespace ElteRel.Progression
         public readonly PurchaseStatus Status;
         public readonly string Message;
         public readonly long BalanceAfter;
-        public bool Succeeded => Status == PurchaseStatus.Bought || Status == PurchaseStatus.Equipped;
+        public bool Succeeded => Status == PurchaseStatus.Purchased || Status == PurchaseStatus.Equipped;
 
         public PurchaseResult(PurchaseStatus status, string message, long balanceAfter)
         {

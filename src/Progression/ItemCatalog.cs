@@ -252,7 +252,7 @@ namespace ElteRel.Progression
         /// The lists are searched in this order and the first match wins. Abilities are not
         /// searched. The casts give the ?? chain one common type, ShopItem.
         /// </summary>
-        public ShopItem Item(string id) => (ShopItem)Cue(id) ?? Chalk(id) ?? (ShopItem)Consumable(id) ?? Carpet(id) ?? Cloth(id) ?? Wheel(id) ?? Table(id);
+        public ShopItem Item(string id) => (ShopItem)Cue(id) ?? Chalk(id) ?? (ShopItem)Consumable(id) ?? Carpet(id) ?? Cloth(id) ?? (ShopItem)Wheel(id) ?? Table(id);
 
         /// <summary>
         /// This uses the first cue flagged starter. If none is flagged, it falls back to the first

@@ -316,7 +316,7 @@ namespace ElteRel.Progression
                 {
                     task.target = target;
                     task.progress = progress;
-                    if (!knownKind) task.kind = DailyTaskKind.PlayMinutes;
+                    if (!knownKind) task.kind = (int)DailyTaskKind.PlayMatches;
                     d.dailyTasks[d2] = task;
                     Fix();
                 }

@@ -82,7 +82,8 @@ namespace ElteRel.Progression
         Clockwork,
         Lightning,
         Scales,
-        Cosmos
+        Cosmos,
+        Plain
     }
 
     public enum CueStyle
@@ -98,16 +99,6 @@ namespace ElteRel.Progression
     {
         Gold,
         Premium
-    }
-
-    public enum DailyTaskKind
-    {
-        PlayMatches,
-        WinBotMatches,
-        WinOnline,
-        PocketBalls,
-        UseAbility,
-        WinNormalOrHard
     }
 
     public enum DefensiveKind

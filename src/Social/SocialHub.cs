@@ -470,10 +470,10 @@ namespace ElteRel.Social
                     var therto = Find(friendId, RelationKind.Friend);
                     if (KeepsOfflineMessages && (therto == null || IsOffline(therto)))
                         // Waits for them in the mailbox.
-                        Chat.SetDelivery(friendId, msg.id, delivered: false, failed: false, offline: true);
+                        Chat.SetDelivery(friendId, msg.id, delivered: false, failed: false, stored: true);
                     else
                     {
-                        Chat.SetDelivery(friendId, msg.id, delivered: false, failed: false, offline: false);
+                        Chat.SetDelivery(friendId, msg.id, delivered: false, failed: false, stored: false);
                         // Awaits their acknowledgement; Tick settles it when none comes.
                         awaitingAck.Add((friendId, msg.id, Clock()));
                     }
@@ -483,7 +483,7 @@ namespace ElteRel.Social
             }
             catch (Exception e)
             {
-                Chat.SetDelivery(friendId, msg.id, delivered: false, failed: true, offline: false);
+                Chat.SetDelivery(friendId, msg.id, delivered: false, failed: true, stored: false);
                 Changed?.Invoke();
                 return e is SocialException ? e.Message : "Couldn't send: " + e.Message;
             }
@@ -834,7 +834,7 @@ namespace ElteRel.Social
                 }
                 case "ack":
                     // Proof they have the message.
-                    Chat.SetDelivery(sender, m.id, delivered: true, failed: false, offline: false);
+                    Chat.SetDelivery(sender, m.id, delivered: true, failed: false, stored: false);
                     // Matched by message id alone, whichever friend it was queued for.
                     awaitingAck.RemoveAll(x => x.id == m.id);
                     Changed?.Invoke();
@@ -1010,7 +1010,7 @@ namespace ElteRel.Social
                     if (msg != null && !msg.delivered)
                     {
                         Chat.SetDelivery(friendId, msgId, delivered: false, failed: !KeepsOfflineMessages,
-                            offline: KeepsOfflineMessages);
+                            stored: KeepsOfflineMessages);
                         Changed?.Invoke();
                     }
                 }

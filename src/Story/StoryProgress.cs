@@ -24,8 +24,8 @@ namespace ElteRel.Story
 
         /// <summary>The story opens after the lesson (graduated or skipped).</summary>
         public static bool TutorialDone =>
-            PlayerDataService.Data.tutorialState == TutorialState.Graduated ||
-            PlayerDataService.Data.tutorialState == TutorialState.Skipped;
+            PlayerDataService.Data.tutorialState == TutorialProgress.Completed ||
+            PlayerDataService.Data.tutorialState == TutorialProgress.Skipped;
 
         public static bool IsCleared(string levelId)
         {

@@ -429,7 +429,7 @@ namespace ElteRel.UI
             string state;
             string prompt = "";
 
-            bool targeting = abilities.BlackHolePhase != BlackHoleChoice.Idle && abilities.TargetingPlayer == Me;
+            bool targeting = abilities.BlackHolePhase != BlackHolePhase.None && abilities.TargetingPlayer == Me;
             switch (me.Status)
             {
                 case AbilityStatus.Disabled:

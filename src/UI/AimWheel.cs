@@ -173,7 +173,7 @@ namespace ElteRel.UI
         {
             // Single player wears the practice locker's selection; every
             // other mode wears the shop's equipped wheel.
-            return game && game.Mode == PlayerMode.SinglePlayer
+            return game && game.Mode == GameMode.Practice
                 ? PracticeLocker.Wheel() : Shop.EquippedWheel();
         }
 

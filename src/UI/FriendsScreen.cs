@@ -446,7 +446,7 @@ namespace ElteRel.UI
         {
             // A profile picture is used only when the catalog knows it. An unknown or empty one
             // falls back to a coloured disc with initials.
-            if (!string.IsNullOrEmpty(r.Pfp) && Story.PfpCatalog.Find(r.Pfp) != null)
+            if (!string.IsNullOrEmpty(r.Pfp) && ElteRel.Story.PfpCatalog.Find(r.Pfp) != null)
             {
                 var holder = UiKit.Rect("Avatar", parent);
                 UiKit.Size(holder, size, size);

@@ -338,7 +338,7 @@ namespace ElteRel.UI
             var overlay = EnsureTutorial();
             if (fullTour)
             {
-                overlay.StartTour(force: false);
+                overlay.StartTour(null);
                 return;
             }
             overlay.OpenChooser();
@@ -495,7 +495,7 @@ namespace ElteRel.UI
             {
                 if (!button) continue;
                 button.transform.SetParent(gridRect, false);
-                BigButton(button, 104f, 30, icon, button == quitButton ? UiTheme.Variant.Danger : UiTheme.Variant.Leather);
+                BigButton(button, 104f, 30, icon, button == quitButton ? UiTheme.Variant.Oxblood : UiTheme.Variant.Leather);
                 // Every More button except Quit also closes the overlay, so the panel it opens is
                 // not covered by it.
                 if (button != quitButton) button.onClick.AddListener(CloseMore);
@@ -1216,7 +1216,7 @@ namespace ElteRel.UI
         {
             // The event is static, so a destroyed menu can still receive it; "!this" ignores that
             // call. Only a completed tutorial leads on to Story.
-            if (!this || result != (int)ElteRel.UI.Tutorial.TutorialOverlay.Outcome.Completed || GameSession.AutomatedRun) return;
+            if (!this || result != TutorialProgress.Completed || GameSession.AutomatedRun) return;
             var chapters = StoryCatalog.Current.chapters;
             if (chapters.Count > 0 && !StoryProgress.Seen(StoryProgress.IntroKey(chapters[0]))) OpenStory();
         }

@@ -197,7 +197,7 @@ public class MatchOverlay : MonoBehaviour
     {
         // Applies the current mode once at start. With no game, Game mode is assumed, so the
         // experiment pieces stay hidden.
-        OnMode(game ? game.Mode : GameMode.Game);
+        OnMode(game ? game.Mode : GameMode.VersusBot);
     }
 
     /// <summary>A loud top banner + close button while in Experiment mode.</summary>

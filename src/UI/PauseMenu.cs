@@ -167,7 +167,7 @@ namespace ElteRel.UI
         /// </summary>
         public bool MatchInProgress =>
             game && PoolGameManager.IsMatch(game.Mode)
-                 && game.State != GameState.GameOver && game.State != GameState.Idle;
+                 && game.State != GameState.GameOver && game.State != GameState.Error;
 
         /// <summary>Go back to the main menu — asking first in a live match.</summary>
         public void ReturnToMainMenu()

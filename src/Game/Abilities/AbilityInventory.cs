@@ -96,7 +96,7 @@ namespace ElteRel.Game.Abilities
         internal readonly Dictionary<DefensiveKind, int> itemUses = new Dictionary<DefensiveKind, int>();
 
         public PlayerAbilities(int index, string name, AbilityDefinition ability, ShotStats stats,
-            bool abilitiesEnabled, bool itemsEnabled, IItemSource items)
+            bool abilitiesEnabled = true, bool itemsEnabled = false, IItemSource items = null)
         {
             Index = index; Name = name; Ability = ability; Stats = stats;
             // Items stay off when there is no item source, whatever the flag says.

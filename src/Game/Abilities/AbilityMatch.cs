@@ -99,9 +99,9 @@ namespace ElteRel.Game.Abilities
             if (s.Ability.activation == AbilityActivation.Targeted)
                 return AbilityFailure.BadTarget; // caller should be routing this
 
-            // An Instant ability is not counted as used here. Uses and the cooldown only advance
+            // A NextShot ability is not counted as used here. Uses and the cooldown only advance
             // when OnShotStarted fires it, so disarming costs nothing.
-            if (s.Ability.activation == AbilityActivation.Instant)
+            if (s.Ability.activation == AbilityActivation.NextShot)
             {
                 s.Armed = true;
                 Raise(AbilityEventKind.Armed, p, s.Ability);

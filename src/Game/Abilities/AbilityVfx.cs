@@ -136,7 +136,7 @@ namespace ElteRel.Game.Abilities
             // Fire and Poison flare on the cue ball's first ball contact only;
             // cushion bounces don't flare them up.
             if ((shotVisual == AbilityVisual.Fire || shotVisual == AbilityVisual.Poison) && !flareDone
-                && c.Kind == CollisionKind.BallBall && (c.Ball == 0 || c.Other == 0))
+                && c.Kind == CollisionKind.Ball && (c.Ball == 0 || c.Other == 0))
             {
                 flareDone = true;
                 if (shotVisual == AbilityVisual.Poison)

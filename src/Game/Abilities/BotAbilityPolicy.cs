@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using ElteRel.Game;
-using ElteRel.Game.AI;
 using ElteRel.Game.Rules;
 using UnityEngine;
 

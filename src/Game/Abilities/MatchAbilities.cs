@@ -278,10 +278,10 @@ namespace ElteRel.Game.Abilities
                         .Add(catalog.Consumable(DefensiveKind.SealingCurse), BotPolicy.curses);
                     Match = new AbilityMatch(catalog, new[]
                     {
-                        new PlayerAbilities(0, "You", LocalLoadout.Ability, LocalLoadout.Stats, hasNitro: true, hasItems: true,
-                            inventory: new SavedInventory()),
+                        new PlayerAbilities(0, "You", LocalLoadout.Ability, LocalLoadout.Stats, abilitiesEnabled: true, itemsEnabled: true,
+                            items: new SavedInventory()),
                         new PlayerAbilities(1, BotOpponent.Current?.Name ?? "Mr Pool", botLoadout.Ability, default,
-                            hasNitro: true, hasItems: botUsesItems && BotPolicy.UsesItems, inventory: inv),
+                            abilitiesEnabled: true, itemsEnabled: botUsesItems && BotPolicy.UsesItems, items: inv),
                     });
                     break;
                 }
@@ -312,7 +312,7 @@ namespace ElteRel.Game.Abilities
                     loadouts = new[] { LocalLoadout };
                     Match = new AbilityMatch(catalog, new[]
                     {
-                        new PlayerAbilities(0, "You", null, default, hasNitro: false, hasItems: false),
+                        new PlayerAbilities(0, "You", null, default, abilitiesEnabled: false, itemsEnabled: false),
                     });
                     break;
                 default:
@@ -321,7 +321,7 @@ namespace ElteRel.Game.Abilities
                     loadouts = new[] { LocalLoadout };
                     Match = new AbilityMatch(catalog, new[]
                     {
-                        new PlayerAbilities(0, "You", LocalLoadout.Ability, LocalLoadout.Stats, hasNitro: true)
+                        new PlayerAbilities(0, "You", LocalLoadout.Ability, LocalLoadout.Stats, abilitiesEnabled: true)
                         { Unlimited = !PracticeCooldowns },
                     });
                     break;
@@ -540,7 +540,7 @@ namespace ElteRel.Game.Abilities
         public void MirrorEvent(AbilityEventKind kind, int player, int other, AbilityDefinition ability)
         {
             if (!IsMirror || Match == null) return;
-            if (kind == AbilityEventKind.Fired && ability != null && ability.activation == AbilityActivation.Turn)
+            if (kind == AbilityEventKind.Fired && ability != null && ability.activation == AbilityActivation.NextShot)
             {
                 mirrorShotAbility = ability;
                 mirrorShotOwner = player;
@@ -988,7 +988,7 @@ namespace ElteRel.Game.Abilities
             var targets = new List<int>();
             // Targets are the bot's group once it has one, otherwise every active ball 1 to 15
             // except the 8. The 8 is added only when nothing else is left.
-            if (game.Rules is Game.Rules.IRulesHud hud && hud.GroupOf(Bot) != PoolGroup.Open)
+            if (game.Rules is Game.Rules.IRulesHud hud && hud.GroupOf(Bot) != Game.Rules.BallGroup.None)
             {
                 var left = hud.BallsLeftFor(game, Bot);
                 if (left != null) foreach (int b in left) if (game.IsBallActive(b)) targets.Add(b);
@@ -1634,7 +1634,7 @@ namespace ElteRel.Game.Abilities
         int BotDeficit()
         {
             var rules = game.Rules;
-            if (!(rules is Game.Rules.IRulesHud hud) || hud.GroupOf(1) == PoolGroup.Open) return 0;
+            if (!(rules is Game.Rules.IRulesHud hud) || hud.GroupOf(1) == Game.Rules.BallGroup.None) return 0;
             // The 8 is not counted. Bot 5 left against human 3 gives a deficit of 2.
             int Left(int p) { int n = 0; var l = hud.BallsLeftFor(game, p); if (l != null) foreach (int b in l) if (b != 8) n++; return n; }
             return Left(1) - Left(0);
@@ -1646,7 +1646,7 @@ namespace ElteRel.Game.Abilities
             if (CurrentTrail != null || game.ShotCount == 0) return false;                 // one at a time, and not on the break
             if (!policy.abilitySituational) return Roll(policy.abilityChance);
             int objects = 0;
-            if (game.Rules is Game.Rules.IRulesHud hud && hud.GroupOf(0) != PoolGroup.Open)
+            if (game.Rules is Game.Rules.IRulesHud hud && hud.GroupOf(0) != Game.Rules.BallGroup.None)
             {
                 var left = hud.BallsLeftFor(game, 0);
                 if (left != null) foreach (int b in left) if (b != 8) objects++;
@@ -1666,7 +1666,7 @@ namespace ElteRel.Game.Abilities
             if (CurrentSand != null || SandPendingOwner >= 0 || game.ShotCount == 0) return false;
             if (!policy.abilitySituational) return Roll(policy.abilityChance);
             float depth = 0f; int n = 0;
-            if (game.Rules is Game.Rules.IRulesHud hud && hud.GroupOf(0) != PoolGroup.Open)
+            if (game.Rules is Game.Rules.IRulesHud hud && hud.GroupOf(0) != Game.Rules.BallGroup.None)
             {
                 var left = hud.BallsLeftFor(game, 0);
                 if (left != null) foreach (int b in left)
@@ -1756,7 +1756,7 @@ namespace ElteRel.Game.Abilities
                     var candidate = from + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * d;
                     if (game.IsValidBallSpot(candidate, 0))
                     {
-                        game.PhysicsWorld.SetBall(0, candidate, Vector2.zero, worldOnly: true);
+                        game.PhysicsWorld.SetBall(0, candidate, Vector2.zero, active: true);
                         game.RefreshViews();
                         return;
                     }

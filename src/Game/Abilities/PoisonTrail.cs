@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using ElteRel.Protocol;
 using ElteRel.Progression;
 
 namespace ElteRel.Game.Abilities

@@ -241,7 +241,7 @@ namespace ElteRel.Game.Stage {
             if (!ChallengeActive || shot == null || shot.Shot.Player != playerSeat) return;
             bool potted = false;
             // A pocketed cue ball alone does not count.
-            foreach (var info in shot.Pocketed) if (info.Ball != BallId.Cue) potted = true;
+            foreach (var info in shot.Pocketed) if (info.Ball != 0) potted = true;
 
             bool legal;
             // A shot that ends the game counts only if the player wins. Otherwise a ball-in-hand

@@ -246,7 +246,7 @@ namespace ElteRel.UI.Story
             var line = allLines[lineIndex];
             screen.Portrait.Say(line, 3600f);
             info.text = $"Line {lineIndex + 1}/{allLines.Count} · pose {line.pose}"
-                + (line.emote != CharacterEmote.None ? $" · emote {line.emote}" : "");
+                + (line.emote != ElteRel.Fx.EmoteId.None ? $" · emote {line.emote}" : "");
         }
 
         void PreviewRewards()

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using ElteRel.Game;
 using ElteRel.Game.Abilities;
+using ElteRel.Game.Rules;
 using ElteRel.Story;
 
 namespace ElteRel.UI.Story
@@ -131,7 +132,7 @@ namespace ElteRel.UI.Story
             {
                 return DuelBlock.Break;
             }
-            if (game.BallInHand != BallInHandMode.None)
+            if (game.BallInHand != BallInHandZone.None)
             {
                 return DuelBlock.BallInHand;
             }
@@ -147,7 +148,7 @@ namespace ElteRel.UI.Story
             // Active abilities hold the duel.
             if (abilities)
             {
-                if (abilities.BlackHolePhase != BlackHolePhase.Idle
+                if (abilities.BlackHolePhase != BlackHolePhase.None
                     || game.TimeFreezeOwner >= 0)
                 {
                     return DuelBlock.Busy;
@@ -187,7 +188,7 @@ namespace ElteRel.UI.Story
             }
             var hud = rules as ElteRel.Game.Rules.IRulesHud;
             // Before groups are assigned, the player counts as level.
-            if (hud == null || hud.GroupOf(0) == BallGroup.Invalid)
+            if (hud == null || hud.GroupOf(0) == BallGroup.None)
             {
                 return true;
             }
@@ -241,7 +242,7 @@ namespace ElteRel.UI.Story
             Running = true;
             game.SetPaused(pauseKey, true);
             game.SetInputBlocked(pauseKey, true);
-            story.React(DialogueCue.DuelChallenge, resetCooldown: true);
+            story.React(DialogueCue.DuelChallenge, priority: true);
             var center = DuelJudge.ZoneCenter(rng);
             var stop = DuelJudge.CharacterStop(Settings, center, rng);
             // The tutorial shows once per director. OnRack does not reset this.
@@ -277,7 +278,7 @@ namespace ElteRel.UI.Story
             LastResult = res;
             // The turn only moves while the game is still aiming without ball in hand.
             if (res.Winner != game.CurrentPlayer && game.State == GameState.Aiming
-                && game.BallInHand == BallInHandMode.None)
+                && game.BallInHand == BallInHandZone.None)
             {
                 // The finally block resets the flag even if SetTurn throws, so later turns are not
                 // swallowed.
@@ -301,7 +302,7 @@ namespace ElteRel.UI.Story
             {
                 story.React(res.Winner == 0
                     ? DialogueCue.DuelPlayerWins
-                    : DialogueCue.DuelCharacterWins, resetCooldown: true);
+                    : DialogueCue.DuelCharacterWins, priority: true);
             }
         }
 

@@ -310,7 +310,7 @@ namespace ElteRel.UI.Story
             Portrait.Say(line, seconds);
             picker.MarkSpoken();
             Remarks++;
-            if (line.emote != CharacterEmote.None && overlay && overlay.Fx)
+            if (line.emote != ElteRel.Fx.EmoteId.None && overlay && overlay.Fx)
             {
                 overlay.Fx.PlayCharacterEmote(line.emote, 1);
             }
@@ -328,7 +328,7 @@ namespace ElteRel.UI.Story
             bool cushionCarom = false;
             foreach (var p in rec.Pocketed)
             {
-                if (p.Ball == BallType.CueBall)
+                if (p.Ball == 0)
                 {
                     continue;
                 }
@@ -445,7 +445,7 @@ namespace ElteRel.UI.Story
             // never play over the ending. The closing lines below are queued to follow the result
             // remark.
             queue.Clear();
-            React(playerWon ? DialogueCue.PlayerWin : DialogueCue.CharacterWin, priority: true);
+            React(playerWon ? DialogueCue.PlayerWins : DialogueCue.CharacterWins, priority: true);
             string text;
             System.Action next = null;
             // A Dev Test win is never saved.
@@ -544,7 +544,7 @@ namespace ElteRel.UI.Story
             // speaking pose is never overridden.
             if (!Portrait.Speaking)
             {
-                var pose = thinking ? CharacterPose.Thinking : CharacterPose.Idle;
+                var pose = thinking ? CharacterPose.Thinking : CharacterPose.Casual;
                 if (Portrait.Pose != pose)
                 {
                     Portrait.SetPose(pose);

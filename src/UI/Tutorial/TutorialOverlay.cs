@@ -5,7 +5,6 @@ using ElteRel.Input;
 using ElteRel.Progression;
 using ElteRel.Story;
 using ElteRel.UI.Story;
-using ElteRel.UI.World;
 using UnityEngine;
 using UnityEngine.UI;
 
