@@ -883,13 +883,13 @@ namespace ElteRel.Net
             if (!gonePanel)
             {
                 var canvas = UiKit.OverlayCanvas("OnlineEndedCanvas", transform, 40);
-                var dim = UiKit.Panel("Dim", canvas.transform, new Color(0f, 0f, 0f, 0.55f), blocksRaycasts: true);
+                var dim = UiKit.Panel("Dim", canvas.transform, new Color(0f, 0f, 0f, 0.55f), raycast: true);
                 UiKit.Stretch(dim.rectTransform, 0f);
                 gonePanel = dim.gameObject;
                 var card = UiKit.CardPanel("Card", dim.transform);
                 UiKit.Anchor(card.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
                              new Vector2(-330f, -120f), new Vector2(330f, 120f));
-                var col = UiKit.Column(card, 14f, 0, TextAnchor.MiddleCenter, stretchWidth: true);
+                var col = UiKit.Column(card, 14f, 0, TextAnchor.MiddleCenter, stretch: true);
                 col.padding = new RectOffset(30, 30, 26, 26);
                 UiKit.Size(UiKit.Heading("Title", card.transform, "Online match ended", 40), 56f);
                 goneText = UiKit.Label("Reason", card.transform, "", 21, TextAnchor.MiddleCenter, UiKit.Cream);

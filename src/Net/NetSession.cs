@@ -62,7 +62,7 @@ namespace ElteRel.Net {
         public const string LanHostArg = "-lanHost";
         public const string LanJoinArg = "-lanJoin";
         /// <summary>The ElteRel server used unless <see cref="ServerArg"/> names another.</summary>
-        public const string DefaultServer = "203.0.113.10";
+        public const string DefaultServer = "127.0.0.1";
         public const string ServerArg = "-server";
         public const string DevModeMessage =
             "Developer mode can't play online: online matches never accept developer privileges. Start the normal game (py mk.py run) to play online.";

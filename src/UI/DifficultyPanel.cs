@@ -113,10 +113,10 @@ namespace ElteRel.UI
             var highlighted = level == Difficulty.Normal;
             var card = UiKit.Panel("Level_" + level,
                 row, highlighted ? new Color(0.06f, 0.15f, 0.10f, 0.95f) : UiKit.CardLight,
-                16, stroke: true);
+                16, raycast: true);
             // With the row forcing full height, equal flexible width splits the Levels area evenly
             // between the cards.
-            UiKit.Size(card, flexibleWidth: 1);
+            UiKit.Size(card, flexible: 1);
             var outline = card.gameObject.AddComponent<Outline>();
             outline.effectColor = highlighted ? new Color(UiKit.Gold.r, UiKit.Gold.g, UiKit.Gold.b, 0.7f) : new Color(1, 1, 1, 0.08f);
             outline.effectDistance = new Vector2(2, -2);

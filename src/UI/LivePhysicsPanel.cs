@@ -55,7 +55,7 @@ namespace ElteRel.UI
             for (int i = 0; i < presets.Count; i += 2)
             {
                 var row = UiKit.Rect("Presets" + i, col);
-                UiKit.Row(row, 6f, center: TextAnchor.MiddleLeft);
+                UiKit.Row(row, 6f, anchor: TextAnchor.MiddleLeft);
                 UiKit.Size(row, 30);
                 for (int j = i; j < i + 2 && j < presets.Count; j++)
                 {
@@ -98,7 +98,7 @@ namespace ElteRel.UI
             UiKit.Size(PauseButton, 38);
 
             var tools = UiKit.Rect("Tools", col);
-            UiKit.Row(tools, 6f, center: TextAnchor.MiddleLeft);
+            UiKit.Row(tools, 6f, anchor: TextAnchor.MiddleLeft);
             UiKit.Size(tools, 34);
             ResetDefaultButton = UiKit.Button("ResetDefault", tools, "Reset to Default",
                 ResetToDefault, UiKit.ButtonStyle.Plate, 14, 34);

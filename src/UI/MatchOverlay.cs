@@ -204,7 +204,7 @@ public class MatchOverlay : MonoBehaviour
     private void BuildExperimentBanner(RectTransform root)
     {
         var pane = UiKit.Panel("ExperimentBanner", root,
-            new Color(0.03f, 0.07f, 0.14f, 0.92f), 12, blocksRaycasts: true);
+            new Color(0.03f, 0.07f, 0.14f, 0.92f), 12, raycast: true);
         ExperimentBanner = pane.rectTransform;
         // Anchored at top centre: 940 px wide and 62 px tall, starting 120 px below the top.
         UiKit.Anchor(ExperimentBanner, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
@@ -217,18 +217,18 @@ public class MatchOverlay : MonoBehaviour
 
         experimentText = UiKit.Label("Text", pane.transform, "", 19, TextAnchor.MiddleLeft, UiKit.Cream, FontStyle.Normal);
         // Flexible width lets the text take whatever space the two buttons leave.
-        UiKit.Size(experimentText, 48f, 0f, flexibleWidth: 1f, flexibleHeight: -1f);
+        UiKit.Size(experimentText, 48f, 0f, flexible: 1f, flexibleHeight: -1f);
 
         ResetExperimentButton = UiKit.Button("ResetExperiment", pane.transform, "Reset Experiment",
             () => {
                 // Starts a fresh rack, and does nothing without a game.
                 if (game) game.NewRack();
             },
-            UiKit.ButtonStyle.Plate, size: 18, height: 44f);
+            UiKit.ButtonStyle.Plate, fontSize: 18, height: 44f);
         UiKit.Size(ResetExperimentButton, 44f, 190f);
 
         BackToLabButton = UiKit.Button("BackToLab", pane.transform, "Back to Lab",
-            GameSession.OpenLab, UiKit.ButtonStyle.Primary, size: 18, height: 44f);
+            GameSession.OpenLab, UiKit.ButtonStyle.Primary, fontSize: 18, height: 44f);
         UiKit.Size(BackToLabButton, 44f, 150f);
 
         // Stays hidden until OnMode sees Experiment mode.

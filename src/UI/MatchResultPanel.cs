@@ -77,28 +77,28 @@ namespace ElteRel.UI
 
             UiKit.Label("Eyebrow", box.transform, "MATCH OVER", 18, TextAnchor.MiddleCenter, UiKit.Gold, FontStyle.Bold);
             TitleText = UiKit.Heading("Winner", box.transform, "", 52);
-            UiKit.Size(TitleText, h: 70f);
+            UiKit.Size(TitleText, height: 70f);
             DetailText = UiKit.Label("Result", box.transform, "", 19, TextAnchor.MiddleCenter, UiKit.Cream);
-            UiKit.Size(UiKit.Panel("Rule", box.transform, new Color(UiKit.Gold.r, UiKit.Gold.g, UiKit.Gold.b, 0.4f)), h: 2f);
+            UiKit.Size(UiKit.Panel("Rule", box.transform, new Color(UiKit.Gold.r, UiKit.Gold.g, UiKit.Gold.b, 0.4f)), height: 2f);
             SeriesText = UiKit.Label("Series", box.transform, "", 24, TextAnchor.MiddleCenter, UiKit.Cream, FontStyle.Bold);
             OverallText = UiKit.Label("Overall", box.transform, "", 18, TextAnchor.MiddleCenter, UiKit.Muted);
             RewardText = UiKit.Label("Reward", box.transform, "", 20, TextAnchor.MiddleCenter, new Color(1f, 0.84f, 0.3f), FontStyle.Bold);
 
             var buttons = UiKit.Rect("Buttons", box.transform);
             UiKit.Row(buttons, 12f);
-            UiKit.Size(buttons, h: 58f);
+            UiKit.Size(buttons, height: 58f);
             MainMenuButton = UiKit.Button("MainMenu", buttons, "Main Menu", LeaveToMenu, UiKit.ButtonStyle.Plate, 21, height: 56f);
-            UiKit.Size(MainMenuButton, 56f, 0f, flex: 1f);
+            UiKit.Size(MainMenuButton, 56f, 0f, flexible: 1f);
             ViewTableButton = UiKit.Button("ViewTable", buttons, "View table", () => Hide(), UiKit.ButtonStyle.Ghost, 18, height: 56f);
             UiKit.Size(ViewTableButton, 56f, 150f);
             ContinueButton = UiKit.Button("Continue", buttons, "Continue Match ▶", ContinueMatch, UiKit.ButtonStyle.Primary, 22, height: 56f);
-            UiKit.Size(ContinueButton, 56f, 0f, flex: 1.4f);
+            UiKit.Size(ContinueButton, 56f, 0f, flexible: 1.4f);
             // nextLevel is copied into a local at click time. The action still runs after an
             // interstitial even if a new rack has cleared the field in the meantime.
             NextLevelButton = UiKit.Button("NextLevel", buttons, "Next Level ▶",
                 () => { var n = nextLevel; if (n != null) AfterMatchAd(n); },
                 UiKit.ButtonStyle.Primary, 22, height: 56f);
-            UiKit.Size(NextLevelButton, 56f, 0f, flex: 1.4f);
+            UiKit.Size(NextLevelButton, 56f, 0f, flexible: 1.4f);
             NextLevelButton.gameObject.SetActive(false);
 
             card.SetActive(false);

@@ -103,7 +103,7 @@ namespace ElteRel.UI
             {
                 // The row catches raycasts so the Button added below can be clicked.
                 var row = UiKit.Panel("Item", list, n.Read ? UiKit.CardLight : new Color(0.13f, 0.20f, 0.15f, 0.95f), 14, raycast: true);
-                UiKit.Size(row, preferredHeight: 92f);
+                UiKit.Size(row, height: 92f);
 
                 var dot = UiKit.Panel("Kind", row.transform, KindColor(n.Kind));
                 dot.sprite = UiKit.Circle;

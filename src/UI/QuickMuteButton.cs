@@ -29,7 +29,7 @@ namespace ElteRel.UI
         /// <summary>A round button near the bottom-left of the design canvas.</summary>
         public static QuickMuteButton Create(RectTransform canvas)
         {
-            var back = UiKit.Panel("SoundButton", canvas, new Color(0.06f, 0.065f, 0.07f, 0.92f), raycast: true, depth: 40);
+            var back = UiKit.Panel("SoundButton", canvas, new Color(0.06f, 0.065f, 0.07f, 0.92f), raycast: true, radius: 40);
             back.sprite = UiKit.Circle;
             UiKit.Anchor(back.rectTransform, Vector2.zero, Vector2.zero, new Vector2(122f, 144f), new Vector2(182f, 204f));
             var ring = back.gameObject.AddComponent<Outline>();
@@ -48,7 +48,7 @@ namespace ElteRel.UI
             UiKit.Stretch(xRect, 12f);
             foreach (float angle in new[] { 45f, -45f })
             {
-                var bar = UiKit.Panel("Bar", xRect, UiKit.Danger, raycast: false, depth: 3);
+                var bar = UiKit.Panel("Bar", xRect, UiKit.Danger, raycast: false, radius: 3);
                 bar.raycastTarget = false;
                 bar.rectTransform.anchorMin = bar.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
                 bar.rectTransform.sizeDelta = new Vector2(46f, 6f);

@@ -72,7 +72,7 @@ namespace ElteRel.UI
             UiKit.Anchor(HeadlineText.rectTransform, new Vector2(0, 1), new Vector2(1, 1), new Vector2(20, -112), new Vector2(-20, -46));
 
             // The rank emblem. The visual heart of the moment.
-            emblem = UiKit.Panel("Emblem", card, Color.white, pad: 0, raycast: false);
+            emblem = UiKit.Panel("Emblem", card, Color.white, radius: 0, raycast: false);
             UiKit.Anchor(emblem.rectTransform, new Vector2(0.5f, 1), new Vector2(0.5f, 1), new Vector2(-60, -250), new Vector2(60, -130));
 
             EloText = UiKit.Heading("Elo", card, "", 40, TextAnchor.MiddleCenter);
@@ -82,9 +82,9 @@ namespace ElteRel.UI
             UiKit.Anchor(rankText.rectTransform, new Vector2(0, 1), new Vector2(1, 1), new Vector2(20, -350), new Vector2(-20, -312));
 
             // Progress to the next rank.
-            var bar = UiKit.Panel("Progress", card, new Color(1, 1, 1, 0.08f), pad: 8);
+            var bar = UiKit.Panel("Progress", card, new Color(1, 1, 1, 0.08f), radius: 8);
             UiKit.Anchor(bar.rectTransform, new Vector2(0.12f, 1), new Vector2(0.88f, 1), new Vector2(0, -378), new Vector2(0, -360));
-            progressFill = UiKit.Panel("Fill", bar.transform, UiKit.Gold, pad: 8);
+            progressFill = UiKit.Panel("Fill", bar.transform, UiKit.Gold, radius: 8);
             // The fill starts zero wide. Animate sets its width by moving anchorMax.x to the rank
             // progress, which is expected to lie between 0 and 1.
             UiKit.Anchor(progressFill.rectTransform, Vector2.zero, new Vector2(0, 1), Vector2.zero, Vector2.zero);
@@ -455,7 +455,7 @@ namespace ElteRel.UI
                 ? new Color(0.07f, 0.24f, 0.14f, 0.95f)
                 : diamond ? new Color(0.06f, 0.14f, 0.2f, 0.95f) : UiKit.CardLight, 12, raycast: true);
             // Tall enough for the pfp, with the rank, rating, and record each in their own column.
-            UiKit.Size(card, preferredHeight: 70);
+            UiKit.Size(card, height: 70);
             if (diamond)
             {
                 var o = card.gameObject.AddComponent<Outline>();
@@ -492,7 +492,7 @@ namespace ElteRel.UI
             UiKit.Anchor(identity.rectTransform, new Vector2(0, 0), new Vector2(0.45f, 1), new Vector2(166, 0), Vector2.zero);
 
             // A small rank emblem before the rank name.
-            var em = UiKit.Panel("Emblem", card.transform, Color.white, pad: 0, raycast: false);
+            var em = UiKit.Panel("Emblem", card.transform, Color.white, radius: 0, raycast: false);
             em.sprite = RankArt.Emblem(info.Tier);
             em.raycastTarget = false;
             UiKit.Anchor(em.rectTransform, new Vector2(0.47f, 0.5f), new Vector2(0.47f, 0.5f), new Vector2(-26, -26), new Vector2(26, 26));

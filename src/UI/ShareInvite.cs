@@ -75,7 +75,7 @@ namespace ElteRel.UI
             CloseChooser();
             var canvas = UiKit.OverlayCanvas("ShareInvite");
             chooser = canvas.gameObject;
-            var dim = UiKit.Panel("Dim", canvas.transform, new Color(0, 0, 0, 0.6f), block: true);
+            var dim = UiKit.Panel("Dim", canvas.transform, new Color(0, 0, 0, 0.6f), raycast: true);
             UiKit.Stretch(dim.rectTransform, 0);
 
             // A boxed card (not a bare scrim) so the dialog reads as a dialog on every screen size.

@@ -59,7 +59,7 @@ namespace ElteRel.UI {
             size.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
             size.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            var lay = UiKit.Row(pill, spacing: 0f, alignment: TextAnchor.MiddleCenter);
+            var lay = UiKit.Row(pill, spacing: 0f, anchor: TextAnchor.MiddleCenter);
             lay.padding = new RectOffset(22, 22, 10, 10);
 
             var label = UiKit.Label("Text", pill.transform, message, 21, TextAnchor.MiddleCenter, UiKit.Cream);

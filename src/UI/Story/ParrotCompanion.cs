@@ -51,7 +51,7 @@ namespace ElteRel.UI.Story
             // A chatter tag pinned near the portrait's top right corner.
             var badge = UiKit.Panel("ParrotTag", root,
                                     new Color(0.98f, 0.94f, 0.82f, 0.97f),
-                                    sortingOrder: 10, raycast: false);
+                                    radius: 10, raycast: false);
             badge.raycastTarget = false;
             tag = badge.rectTransform;
             tag.anchorMin = tag.anchorMax = new Vector2(0.86f, 0.9f);
@@ -102,7 +102,7 @@ namespace ElteRel.UI.Story
             var parrot = (RectTransform)transform;
             var img = UiKit.Panel("Feather", parrot,
                                   FeatherColours[rng.Next(FeatherColours.Length)],
-                                  sortingOrder: 4, raycast: false);
+                                  radius: 4, raycast: false);
             img.raycastTarget = false;
             var r = img.rectTransform;
             r.anchorMin = r.anchorMax = new Vector2(0.5f, 0.5f);

@@ -80,9 +80,9 @@ namespace ElteRel.UI.Story
             if (showing != mentor)
             {
                 if (Portrait) Destroy(Portrait.gameObject);
-                Portrait = CharacterPortrait.Create(card, mentor, showPortrait: true,
-                    showName: false, talkColorName: mentor.displayName.ToUpperInvariant(),
-                    screenPlacement: true, idleTurn: 30f, subtitle: mentor.title);
+                Portrait = CharacterPortrait.Create(card, mentor,
+                    caption: mentor.displayName.ToUpperInvariant(),
+                    subtitle: mentor.title);
                 Portrait.Crop(mentor.portraitCrop);
                 // The portrait sits 40–330 px in from the card's right edge. The bubble runs
                 // 36–560 px to the left of the portrait.

@@ -232,7 +232,7 @@ namespace ElteRel.UI.Story
 
         void Pose(CharacterPose pose)
         {
-            screen.Portrait.SetPose(pose, instant: false);
+            screen.Portrait.SetPose(pose, animate: true);
             info.text = $"Pose: {pose} → Resources/{character.PoseResource(pose)}.png";
         }
 

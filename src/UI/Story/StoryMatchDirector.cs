@@ -76,7 +76,7 @@ namespace ElteRel.UI.Story
             director.picker = new DialoguePicker(character, () => Time.unscaledTime);
             director.DevTest = StoryProgress.IsDevTest;
             director.Portrait = CharacterPortrait.Create(
-                host.transform, character, faceLeft: true, withSpeechBubble: true,
+                host.transform, character, faceLeft: true,
                 caption: character.displayName.ToUpperInvariant() + $" · LV {level.number}"
                     + (director.DevTest ? " · TEST" : ""));
             director.Portrait.Crop(character.portraitCrop);

@@ -447,8 +447,8 @@ namespace ElteRel.UI.Story
 
             // The character, with his name and title as a nameplate and his own balloon shown at the
             // top. The page flip slides the whole portrait.
-            Portrait = CharacterPortrait.Create(card.transform, Character, true, true,
-                Character.displayName.ToUpperInvariant(), true, 46f, Character.title);
+            Portrait = CharacterPortrait.Create(card.transform, Character,
+                Character.displayName.ToUpperInvariant(), Character.title);
             Portrait.Crop(Character.screenCrop);
             UiKit.Anchor(Portrait.transform, new Vector2(0.655f, 0f), new Vector2(1f, 0.6f),
                 new Vector2(30f, 40f), new Vector2(-30f, 0f));

@@ -85,20 +85,20 @@ namespace ElteRel.UI.Tutorial
             root = UiKit.Rect("Root", canvasRect);
             UiKit.Stretch(root);
 
-            for (int i = 0; i < 4; i++) { dims[i] = UiKit.Panel("Dim" + i, root, new Color(0, 0, 0, 0.66f), blocks: true); Corner(dims[i].rectTransform); }
-            Image blocker = UiKit.Panel("HoleBlocker", root, new Color(0, 0, 0, 0f), blocks: true);
+            for (int i = 0; i < 4; i++) { dims[i] = UiKit.Panel("Dim" + i, root, new Color(0, 0, 0, 0.66f), raycast: true); Corner(dims[i].rectTransform); }
+            Image blocker = UiKit.Panel("HoleBlocker", root, new Color(0, 0, 0, 0f), raycast: true);
             holeBlocker = blocker.rectTransform;
             Corner(holeBlocker);
             // Added after the dims and blocker so they draw on top. Frames ignore raycasts so
             // clicks pass into the hole.
             for (int i = 0; i < 4; i++)
             {
-                frame[i] = UiKit.Panel("Frame" + i, root, UiKit.Gold, blocks: false);
+                frame[i] = UiKit.Panel("Frame" + i, root, UiKit.Gold, raycast: false);
                 frame[i].raycastTarget = false;
                 Corner(frame[i].rectTransform);
             }
 
-            arrowImage = UiKit.Panel("Arrow", root, UiKit.Gold, blocks: false);
+            arrowImage = UiKit.Panel("Arrow", root, UiKit.Gold, raycast: false);
             arrowImage.sprite = ArrowSprite;
             arrowImage.raycastTarget = false;
             Arrow = arrowImage.rectTransform;
@@ -144,7 +144,7 @@ namespace ElteRel.UI.Tutorial
             float heading = 0f;
             if (mrPool != null)
             {
-                Host = CharacterPortrait.Create(host, mrPool, circle: true, ring: true, caption: "MR POOL");
+                Host = CharacterPortrait.Create(host, mrPool, circle: true, caption: "MR POOL");
                 Host.Crop(mrPool.portraitCrop);
                 Host.Bubble.gameObject.SetActive(false);
                 RectTransform ht = (RectTransform)Host.transform;
@@ -166,7 +166,7 @@ namespace ElteRel.UI.Tutorial
             TitleText.resizeTextMaxSize = 36;
 
             RectTransform content;
-            bodyScroll = UiKit.ScrollList("Body", Panel, out content, 0f, minHeight: 0);
+            bodyScroll = UiKit.ScrollList("Body", Panel, out content, 0f, padding: 0);
             bodyViewport = (RectTransform)bodyScroll.transform;
             BodyText = UiKit.Label("Text", content, "", 22, color: UiKit.Cream);
             BodyText.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -180,7 +180,7 @@ namespace ElteRel.UI.Tutorial
             HorizontalLayoutGroup row = UiKit.Row(footer, 12f, padding: 0, anchor: TextAnchor.MiddleLeft);
             row.childControlHeight = true;
             row.childForceExpandHeight = true;
-            ProgressText = UiKit.Label("Progress", footer, "", 18, color: UiKit.Muted, anchor: TextAnchor.MiddleLeft, style: FontStyle.Bold);
+            ProgressText = UiKit.Label("Progress", footer, "", 18, color: UiKit.Muted, alignment: TextAnchor.MiddleLeft, style: FontStyle.Bold);
             UiKit.Size(ProgressText, 66f, 0f, 1f);
             BackButton = UiKit.Button("Back", footer, "← Back", Back, UiKit.ButtonStyle.Ghost, 22, 64f);
             UiKit.Size(BackButton, 64f, 150f);
@@ -205,7 +205,7 @@ namespace ElteRel.UI.Tutorial
 
         void BuildChooser()
         {
-            Image scrim = UiKit.Panel("Chooser", root, new Color(0f, 0f, 0f, 0.7f), blocks: true);
+            Image scrim = UiKit.Panel("Chooser", root, new Color(0f, 0f, 0f, 0.7f), raycast: true);
             chooser = scrim.rectTransform;
             UiKit.Stretch(chooser);
             Image card = UiKit.CardPanel("Card", chooser);
@@ -216,7 +216,7 @@ namespace ElteRel.UI.Tutorial
             VerticalLayoutGroup col = UiKit.Column(card, 12f, padding: 0, anchor: TextAnchor.UpperCenter, stretch: true);
             col.padding = new RectOffset(32, 32, 26, 28);
             card.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
-            UiKit.Size(UiKit.Label("Eyebrow", crt, "T U T O R I A L", 16, color: UiKit.Gold, anchor: TextAnchor.MiddleCenter, style: FontStyle.Bold), 24f);
+            UiKit.Size(UiKit.Label("Eyebrow", crt, "T U T O R I A L", 16, color: UiKit.Gold, alignment: TextAnchor.MiddleCenter, style: FontStyle.Bold), 24f);
             UiKit.Size(UiKit.Heading("Title", crt, "What would you like to see?", 34, TextAnchor.MiddleCenter), 48f);
             Option("full", "Full Tutorial", () => StartTour(null), UiKit.ButtonStyle.Primary);
             Option("menu", "The main menu", () => StartTour(new[] { TutorialSection.Menu }));
