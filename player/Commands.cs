@@ -44,11 +44,13 @@ namespace ElteRel.Player
                     case "drag": Drag(Point(words, 0), Point(words, 2), words.Length > 4 ? float.Parse(words[4], Inv) : 0.3f); break;
                     case "wait": Engine.Run(float.Parse(rest, Inv), realTime: true); break;
                     case "frames": Engine.Frames(int.Parse(rest, Inv)); break;
+                    case "session": Session(words); break;
                     case "quit": Application.Quit(); break;
                     default: Say("unknown command: " + verb); break;
                 }
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is OverflowException)
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is OverflowException
+                || e is ArgumentException)
             {
                 Say("bad arguments: " + line);
             }
@@ -58,6 +60,34 @@ namespace ElteRel.Player
         void Say(string text) => output.WriteLine(text);
 
         static Vector2 Point(string[] w, int at) => new Vector2(float.Parse(w[at], Inv), float.Parse(w[at + 1], Inv));
+
+        // ------------------------------------------------------------------ session
+
+        /// <summary>
+        /// Asks GameSession for a match as the menu does (until the menu asks): practice, bot LEVEL, two,
+        /// story CHAPTER LEVEL (numbers from 1).
+        /// </summary>
+        void Session(string[] w)
+        {
+            // The scene up now starts first, as it would have before a player could ask.
+            Engine.Frame();
+            switch (w[0])
+            {
+                case "practice": ElteRel.Game.GameSession.StartGame(ElteRel.Game.GameMode.Practice); break;
+                case "two": ElteRel.Game.GameSession.StartGame(ElteRel.Game.GameMode.TwoPlayer); break;
+                case "bot":
+                    ElteRel.Game.GameSession.StartBotMatch((ElteRel.Game.Difficulty)Enum.Parse(typeof(ElteRel.Game.Difficulty), w[1], true));
+                    break;
+                case "story":
+                    var chapter = ElteRel.Story.StoryCatalog.Current.chapters[int.Parse(w[1], Inv) - 1];
+                    var level = chapter.levels[int.Parse(w[2], Inv) - 1];
+                    ElteRel.Game.GameSession.StartStoryMatch(ElteRel.Story.StoryProgress.OpponentFor(chapter, level), level.label);
+                    break;
+                default: Say("unknown session: " + w[0]); return;
+            }
+            // The load completes over the next frame; the new scene starts in the one after.
+            Engine.Frames(3);
+        }
 
         // ------------------------------------------------------------------ tree
 
@@ -108,6 +138,13 @@ namespace ElteRel.Player
             {
                 var p = t.position;
                 sb.Append(string.Format(Inv, "  @ ({0:0.###}, {1:0.###}, {2:0.###})", p.x, p.y, p.z));
+                // Where it shows on the screen, in the pixels the pointer commands take.
+                var cam = Camera.main;
+                if (cam && !t.IsChildOf(cam.transform))
+                {
+                    var s = cam.WorldToScreenPoint(p);
+                    sb.Append(string.Format(Inv, "  screen ({0:0}, {1:0})", s.x, s.y));
+                }
             }
         }
 

@@ -215,7 +215,7 @@ namespace ElteRel.UI
 
             UiKit.Eyebrow("AbilityTitle", root, "Ability");
             AbilityButton = UiKit.Button("Ability", root, "", PressAbility, UiKit.ButtonStyle.Plate, 20, height: 104);
-            var abilityLabel = AbilityButton.GetComponentInChildren<Text>();
+            var abilityLabel = AbilityButton.GetComponentInChildren<Text>(true);
             // The button's stock label is hidden; the Name and State labels built below replace
             // it.
             abilityLabel.gameObject.SetActive(false);
@@ -269,7 +269,7 @@ namespace ElteRel.UI
                 // Each click handler keeps its own kind.
                 DefensiveKind captured = kind;
                 var button = UiKit.Button("Item_" + kind, itemsGroup, "", () => UseItem(captured), UiKit.ButtonStyle.Plate, 18, height: 46);
-                var label = button.GetComponentInChildren<Text>();
+                var label = button.GetComponentInChildren<Text>(true);
                 label.alignment = TextAnchor.MiddleLeft;
                 label.rectTransform.offsetMin = new Vector2(48, 0);
 
