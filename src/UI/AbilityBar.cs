@@ -40,7 +40,7 @@ namespace ElteRel.UI
         public static AbilityBar Create(Transform canvas, MatchAbilities abilities, PoolGameManager game, Toasts toasts)
         {
             // Behind everything: the field dims briefly while this player's Time Freeze is running.
-            var timeTint = UiKit.Panel("TimeFreezeTint", canvas, new Color(0.35f, 0.6f, 1f, 0f));
+            var timeTint = UiKit.Panel("TimeFreezeTint", canvas, new Color(0.35f, 0.6f, 1f, 0f), 0, false);
             UiKit.Stretch(timeTint.rectTransform);
             // Siblings draw in order, so moving the tint to index 0 puts it behind every other
             // element on the canvas. It starts at alpha 0, so it stays invisible until RefreshTint
