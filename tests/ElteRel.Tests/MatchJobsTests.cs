@@ -88,6 +88,30 @@ namespace ElteRel.Tests
             Assert.Matches("\"gold\":\\s*" + gold + "\\b", System.IO.File.ReadAllText(System.IO.Path.Combine(p.DataDir, "elterel-player.json")));
         }
 
+        // ------------------------------------------------------------------ job 3: two players on one device
+
+        [Fact]
+        public void TwoPlayersShareTheTableTheDecisionsAndTheScore()
+        {
+            using var p = new Play("Main");
+            var g = Table.Start(p, "two");
+            Assert.Equal(GameMode.TwoPlayer, g.Mode);
+            Assert.Equal("Player 1 breaks", Table.Text(p, "Headline", "TurnBanner"));
+
+            // A soft break is illegal: Player 2 is asked on this screen, and takes the table as it lies.
+            Table.Shoot(p, g, Vector2.right, 0.1f);
+            Assert.Equal("PLAYER 2: YOUR CALL", Table.Text(p, "Eyebrow", "DecisionPrompt"));
+            p.Run("click Play the table as it lies", "frames 5");
+            Assert.Equal(GameState.Aiming, g.State);
+            Assert.Equal(1, g.CurrentPlayer);
+            Assert.True(g.AcceptsHumanInput);
+
+            Table.WinFromHere(p, g);
+            Assert.Equal("Player 2 wins!", Table.Text(p, "Winner", "MatchResult"));
+            Assert.Contains("this session: Player 1 0 – 1 Player 2", Table.Text(p, "Series", "MatchResult"));
+            Assert.Equal(0, PlayerDataService.Data.gold);
+        }
+
         // ------------------------------------------------------------------ job 10: the end
 
         [Fact]
@@ -200,6 +224,16 @@ namespace ElteRel.Tests
             Shoot(p, g, aim, power);
         }
 
+        /// <summary>Ball in hand: presses on the cue ball, carries it to the table point and lets go; returns what
+        /// the ball-in-hand view says after (why a spot was refused).</summary>
+        public static string Carry(Play p, PoolGameManager g, Vector2 to)
+        {
+            var from = Screen(g, g.CueBallPosition);
+            var dest = Screen(g, to);
+            p.Run(At(from), "down", At(Vector2.Lerp(from, dest, 0.5f)), At(dest), At(dest), "up");
+            return p.Run("tree Verdict");
+        }
+
         /// <summary>Runs frames until the shot has played out and the table waits for someone.</summary>
         public static void Settle(Play p, PoolGameManager g, int maxFrames = 3000)
         {
@@ -225,21 +259,22 @@ namespace ElteRel.Tests
         }
 
         /// <summary>
-        /// From the player's turn: clears the player's group down to one ball (the table open, the 1), pots it,
+        /// From the shooter's turn: clears the shooter's group down to one ball (the table open, the 1), pots it,
         /// calls the 8 with a tap on the pocket and sinks it there. One ball of the other group stays.
         /// </summary>
         public static void WinFromHere(Play p, PoolGameManager g)
         {
             var rules = (ElteRel.Game.Rules.IRulesHud)g.Rules;
-            var mine = rules.GroupOf(0);
+            int seat = g.CurrentPlayer;
+            var mine = rules.GroupOf(seat);
             int last = mine == ElteRel.Game.Rules.BallGroup.Stripes ? 9 : 1, theirs = last == 1 ? 15 : 7;
             for (int b = 1; b <= 15; b++) if (b != last && b != theirs && b != 8) g.RemoveBall(b);
             Lay(g, (8, new Vector2(1.6f, 0.9f)), (theirs, new Vector2(2.3f, 1.1f)));
             Pot(p, g, last, 0);
-            Assert.True(0 == g.CurrentPlayer, Status(p) + " | " + p.Run("tree Balls"));
+            Assert.Equal(seat, g.CurrentPlayer);
             var pocket = Screen(g, Pocket(g, 3));
             p.Run(string.Format(Inv, "pointer {0:0} {1:0}", pocket.x, pocket.y), "down", "up");
-            Assert.True(3 == g.PendingCall.Pocket, Status(p) + p.Run("tree RulesHud", "tree RulesHelp") + g.State + g.CurrentPlayer + " " + Screen(g, Pocket(g, 3)));
+            Assert.Equal(3, g.PendingCall.Pocket);
             Pot(p, g, 8, 3);
         }
 
