@@ -112,6 +112,83 @@ namespace ElteRel.Tests
             Assert.Equal(0, PlayerDataService.Data.gold);
         }
 
+        // ------------------------------------------------------------------ job 5: Smart Shot and the shot clock
+
+        [Fact]
+        public void DoubleTapPlaysASmartShotOnEasyAndTheClockShootsOnHard()
+        {
+            using var p = new Play("Main");
+            var g = Table.Start(p, "bot Easy");
+            p.Run("click MENU", "click Settings", "click Smart Shot: OFF", "click Close", "click Resume");
+            Assert.True(PlayerDataService.Data.doubleTapSmartShot);
+            var ball = Table.Screen(g, g.CueBallPosition);
+            p.Run(Table.At(ball), "down", "up", "down", "up", "frames 2");
+            Assert.StartsWith("Smart Shot", Table.Text(p, "Text", "Toasts"));
+            p.Run("frames 90");
+            Table.Settle(p, g);
+            Assert.Equal(1, g.ShotCount);
+
+            g = Table.Start(p, "bot Hard");
+            Assert.Equal("YOUR SHOT", Table.Text(p, "ClockCaption", "TurnTimer"));
+            p.Run("frames 1830");
+            Assert.Equal("Time's up: shot played for you.", Table.Text(p, "Text", "Toasts"));
+            Table.Settle(p, g);
+            Assert.Equal(1, g.ShotCount);
+        }
+
+        // ------------------------------------------------------------------ job 8: emotes
+
+        [Fact]
+        public void EmotesPlayAgainstTheBotButNotInPractice()
+        {
+            using var p = new Play("Main");
+            Table.Start(p, "practice");
+            Assert.Null(Table.Text(p, "Label", "EmoteMenu"));
+
+            Table.Start(p, "bot Normal");
+            p.Run("click EmoteButton", "click Laugh", "frames 2");
+            Assert.Contains(p.Log, l => l.Contains("emote emote.Laugh for player 1"));
+            Assert.Contains("Fx", p.Run("tree FxLayer"));
+        }
+
+        // ------------------------------------------------------------------ job 9: the pause menu
+
+        [Fact]
+        public void PauseMenuResumesOpensSettingsAndGuideRestartsAndLeavesWithConfirmation()
+        {
+            using var p = new Play("Main");
+            var g = Table.Start(p, "bot Normal");
+            Table.Shoot(p, g, Vector2.right, 1f);
+            Table.UntilHumanTurn(p, g);
+            p.Run("key Escape");
+            Assert.True(g.Paused);
+            Assert.Equal("PAUSED", Table.Text(p, "Title", "PauseOverlay"));
+            p.Run("click Resume");
+            Assert.False(g.Paused);
+
+            p.Run("click MENU", "click Settings");
+            Assert.Equal("Settings", Table.Text(p, "Title", "SettingsPanel"));
+            Assert.True(g.Paused);
+            p.Run("click Close", "click Guide");
+            Assert.Equal("Eight-Ball Rules", Table.Text(p, "Text", "Tab_Rules"));
+            p.Run("click ← Back");
+
+            int rack = g.RackCount;
+            p.Run("click Restart Match");
+            Assert.Equal("Restart the match?", Table.Text(p, "Title", "Confirm"));
+            p.Run("click Restart");
+            Assert.Equal((rack + 1, 0), (g.RackCount, g.ShotCount));
+            Assert.False(g.Paused);
+
+            Table.Shoot(p, g, Vector2.right, 1f);
+            p.Run("click MENU", "click Main Menu");
+            Assert.Equal("Leave the match?", Table.Text(p, "Title", "Confirm"));
+            p.Run("click Keep playing");
+            Assert.Null(Table.Text(p, "Title", "Confirm"));
+            p.Run("click Main Menu", "click Leave match", "frames 5");
+            Assert.Equal("MainMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        }
+
         // ------------------------------------------------------------------ job 10: the end
 
         [Fact]
