@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using ElteRel.Game;
 using ElteRel.Notifications;
 using ElteRel.Progression;
@@ -35,6 +40,90 @@ namespace ElteRel.Tests
         static bool Showing(Play play, string name) => play.Run("tree " + name).TrimEnd().Contains("\n");
 
         static string Tree(Play play, string name) => play.Run("tree " + name);
+
+        /// <summary>
+        /// The player as its own process (the game reads -server from its command line), fed the console lines
+        /// on standard input; returns what it printed.
+        /// </summary>
+        static string RunPlayer(string[] lines, params string[] args)
+        {
+            var data = Path.Combine(Path.GetTempPath(), "elterel-tests", Guid.NewGuid().ToString("N"));
+            var start = Dotnet(Path.Combine(AppContext.BaseDirectory, "player.dll"));
+            start.ArgumentList.Add("--data");
+            start.ArgumentList.Add(data);
+            foreach (var a in args) start.ArgumentList.Add(a);
+            start.RedirectStandardInput = true;
+            try
+            {
+                using var player = Process.Start(start);
+                var output = player.StandardOutput.ReadToEndAsync();
+                player.StandardInput.Write(string.Join("\n", lines) + "\nquit\n");
+                player.StandardInput.Close();
+                if (!player.WaitForExit(120000)) player.Kill(true);
+                return output.Result + File.ReadAllText(Path.Combine(data, "elterel-player.json"));
+            }
+            finally { try { Directory.Delete(data, true); } catch (IOException) { } }
+        }
+
+        /// <summary>The game's server stand-in on a free port of this machine.</summary>
+        sealed class Server : IDisposable
+        {
+            readonly Process process;
+            public readonly string Address;
+
+            public Server()
+            {
+                var root = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+                var build = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+                var start = Dotnet(Path.Combine(root, "stubs", "GameServer", "bin", build.Parent.Name, build.Name, "GameServer.dll"));
+                start.ArgumentList.Add("--port");
+                start.ArgumentList.Add("0");
+                process = Process.Start(start);
+                // "… listening on 127.0.0.1:PORT (UDP relay + HTTP /v1)"
+                Address = Regex.Match(process.StandardOutput.ReadLine() ?? "", @" on (\S+)").Groups[1].Value;
+            }
+
+            public void Dispose()
+            {
+                process.Kill(true);
+                process.Dispose();
+            }
+        }
+
+        static ProcessStartInfo Dotnet(string dll)
+        {
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            { RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(dll);
+            return start;
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void TheMenuComesUpOnAFirstLaunch()
+        {
+            var output = RunPlayer(new[]
+            {
+                "frames 30", "tree AccountScreen", "click PlayOffline", "frames 60", "tree TutorialOverlay", "click SkipTutorial",
+                "frames 90", "tree DailyTasksPanel", "click Back", "tree Canvas",
+            }, "-server", "127.0.0.1:" + FreePort());
+            foreach (var shown in new[]
+            {
+                "Title  \"Log In\"", "Title  \"Welcome to ElteRel\"", "Title  \"Daily Tasks\"", "Gold  \"0 <size=16>",
+                "Label  \"<color=#C9C2A8>Log in for ranked</color>\"", "Card_friends  [button]", "\"Play with Mr. Pool\"",
+                "DailyButton  [button]", "BellButton  [button]", "FriendsButton  [button]", "ShopButton  [button]", "MoreButton  [button]",
+            })
+                Assert.Contains(shown, output);
+        }
 
         [Fact]
         public void CarouselCardsOpenTheirModes()
@@ -168,10 +257,43 @@ namespace ElteRel.Tests
         }
 
         [Fact]
-        public void TheRankBadgeOpensTheProfile()
+        public void TheProfileAsksForALoginWithoutAnAccount()
         {
             using var play = Menu();
-            Assert.Contains("\"R A N K E D   P R O F I L E\"", play.Run("click RankBadge", "frames 5", "tree Profile"));
+            Assert.Contains("Log in to see ranked profiles and your own rank.", play.Run("click RankBadge", "frames 5", "tree Profile"));
+            Assert.Contains("Title  \"Log In\"", play.Run("click LogIn", "tree AccountScreen"));
+        }
+
+        [Fact]
+        public void AnInviteIsSharedByWhatsAppEmailOrCopy()
+        {
+            using var server = new Server();
+            var output = RunPlayer(new[]
+            {
+                "frames 30", "click PlayAsGuest", "wait 1", "click SkipTutorial", "frames 90", "click Back", "click FriendsButton",
+                "wait 0.5", "click Add", "click ShareElteRel", "click WhatsApp", "click ShareElteRel", "click Email",
+                "click ShareElteRel", "click Copy Message", "tree Notice",
+            }, "-server", server.Address);
+            Assert.Contains("[open] https://wa.me/?text=Hi%2C%0AI%27m%20playing%20ElteRel", output);
+            Assert.Contains("[open] mailto:?subject=Join%20me%20on%20ElteRel%21&body=Hi%2C", output);
+            Assert.Contains("Invite message copied. Paste it to a friend in any app.", output);
+            Assert.DoesNotContain("is covered", output);
+        }
+
+        [Fact]
+        public void TheProfileAndItsPicture()
+        {
+            using var server = new Server();
+            var output = RunPlayer(new[]
+            {
+                "frames 30", "click PlayAsGuest", "wait 1", "click SkipTutorial", "frames 90", "click Back", "click RankBadge",
+                "wait 0.5", "tree Profile", "click Back", "click FriendsButton", "wait 0.5", "click CopyCode", "click ChangePicture",
+                // The second basic picture ("basic:cue") on a 1920x1080 screen.
+                "pointer 567 643", "down", "up", "wait 0.5",
+            }, "-server", server.Address);
+            Assert.Matches("Name  \"Guest\\d+\"", output);
+            Assert.Contains("Bronze I</color>   800 Elo", output);
+            Assert.Contains("\"pfp\": \"basic:cue\"", output);
         }
 
         [Fact]
