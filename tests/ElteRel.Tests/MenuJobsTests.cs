@@ -42,6 +42,19 @@ namespace ElteRel.Tests
         static string Tree(Play play, string name) => play.Run("tree " + name);
 
         /// <summary>
+        /// Steers the carousel to a card by its place (friends 0, mrpool 1, story 2, quick 3, ranked 4, practice 5,
+        /// lab 6, code 7): the menu opens on the card last settled on in this run, so first back to the first one.
+        /// </summary>
+        static void ToCard(Play play, int place)
+        {
+            var keys = new List<string>();
+            for (int i = 0; i < 7; i++) keys.Add("key Left");
+            for (int i = 0; i < place; i++) keys.Add("key Right");
+            keys.Add("frames 30");
+            play.Run(keys.ToArray());
+        }
+
+        /// <summary>
         /// The player as its own process (the game reads -server from its command line), fed the console lines
         /// on standard input; returns what it printed.
         /// </summary>
@@ -115,22 +128,30 @@ namespace ElteRel.Tests
             {
                 "frames 30", "tree AccountScreen", "click PlayOffline", "frames 60", "tree TutorialOverlay", "click SkipTutorial",
                 "frames 90", "tree DailyTasksPanel", "click Back", "tree Canvas",
+                // Back on the menu in the same run: the login and the tasks don't open again.
+                "click Card_mrpool", "frames 30", "click Card_mrpool", "click Play_Easy", "frames 120", "key Escape",
+                "click MainMenuButton", "click Leave", "frames 120", "tree again", "tree Guide", "tree AccountScreen", "tree DailyTasksPanel",
             }, "-server", "127.0.0.1:" + FreePort());
+            int again = output.IndexOf("no active object named again");
+            Assert.True(again > 0, output);
+            string first = output.Substring(0, again), back = output.Substring(again);
             foreach (var shown in new[]
             {
                 "Title  \"Log In\"", "Title  \"Welcome to ElteRel\"", "Title  \"Daily Tasks\"", "Gold  \"0 <size=16>",
                 "Label  \"<color=#C9C2A8>Log in for ranked</color>\"", "Card_friends  [button]", "\"Play with Mr. Pool\"",
                 "DailyButton  [button]", "BellButton  [button]", "FriendsButton  [button]", "ShopButton  [button]", "MoreButton  [button]",
             })
-                Assert.Contains(shown, output);
+                Assert.Contains(shown, first);
+            Assert.Contains("A game against me, any time.", back);
+            Assert.Contains("no active object named AccountScreen", back);
+            Assert.Contains("no active object named DailyTasksPanel", back);
         }
 
         [Fact]
         public void CarouselCardsOpenTheirModes()
         {
             using var play = Menu();
-            // The menu opens on the card last settled on in this run: back to the first one.
-            play.Run("key Left", "key Left", "key Left", "key Left", "key Left", "key Left", "key Left", "frames 30");
+            ToCard(play, 0);
             Assert.Contains("\"Choose a friend\"", play.Run("key Enter", "tree FriendPicker"));
             play.Run("click Back", "key Right", "frames 30");
             Assert.Contains("\"A game against me, any time.", Tree(play, "Guide"));
@@ -149,13 +170,34 @@ namespace ElteRel.Tests
         public void MrPoolStartsAMatchAtTheChosenDifficulty()
         {
             using var play = Menu();
-            play.Run("click Card_mrpool", "frames 30", "click Card_mrpool");
-            Assert.Contains("\"Play Hard\"", Tree(play, "DifficultyPanel"));
+            ToCard(play, 1);
+            Assert.Contains("\"Play Hard\"", play.Run("click Card_mrpool", "tree DifficultyPanel"));
             var loading = play.Run("click Play_Hard", "tree Context");
             Assert.Contains("Eight-Ball vs Mr. Pool  ·  Hard", loading);
             play.Run("frames 10");
             Assert.Equal("Main", SceneManager.GetActiveScene().name);
             Assert.Equal(Difficulty.Hard, GameSession.SelectedDifficulty);
+        }
+
+        [Fact]
+        public void TheLoadingScreenCoversTheWayToAMatchAndBackToTheMenu()
+        {
+            using var play = Menu();
+            ToCard(play, 5);
+            Assert.Contains("\"Practice\"", play.Run("key Enter", "tree Context"));
+            Assert.True(LoadingScreen.Instance.IsShowing);
+            play.Run("frames 120");
+            Assert.Equal("Main", SceneManager.GetActiveScene().name);
+            Assert.False(LoadingScreen.Instance.IsShowing);
+
+            play.Run("key Escape", "click MainMenuButton", "click Leave");
+            Assert.Contains("\"Main menu\"", Tree(play, "Context"));
+            Assert.True(LoadingScreen.Instance.IsShowing);
+            play.Run("frames 60");
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.False(LoadingScreen.Instance.IsShowing);
+            // The menu comes back on the card last played.
+            Assert.Contains("Try any shot you like", Tree(play, "Guide"));
         }
 
         [Fact]
