@@ -211,22 +211,26 @@ namespace ElteRel.Tests
         }
 
         [Fact]
-        public void ShopSellsForGoldAndEquips()
+        public void ShopSellsForGoldAndTheEquippedCuePlaysTheNextMatch()
         {
             using var play = Menu();
-            play.Run("click ShopButton", "click Item_cue.power", "click Action");
-            Assert.Contains("Not enough Gold: you need 1,200 more.", Tree(play, "Notice"));
+            play.Run("click ShopButton", "click Item_cue.spin", "click Action");
+            Assert.Contains("Not enough Gold: you need 1,500 more.", Tree(play, "Notice"));
             Assert.Contains("\"Ability Shield\"", play.Run("click Tab_Items", "tree Detail"));
 
             Wallet.GrantGold(2000, "test");
-            play.Run("click Tab_Cues", "click Item_cue.power", "click Action");
-            Assert.Contains("Bought Power Cue for 1,200 Gold.", Tree(play, "Notice"));
+            play.Run("click Tab_Cues", "click Item_cue.spin", "click Action");
+            Assert.Contains("Bought Spin Cue for 1,500 Gold.", Tree(play, "Notice"));
             play.Run("click Action");
-            Assert.Contains("Power Cue equipped.", Tree(play, "Notice"));
-            Assert.Contains("\"800 <size=16>", play.Run("click Back", "tree CurrencyBar"));
+            Assert.Contains("Spin Cue equipped.", Tree(play, "Notice"));
+            Assert.Contains("\"500 <size=16>", play.Run("click Back", "tree CurrencyBar"));
             var saved = File.ReadAllText(Path.Combine(play.DataDir, "elterel-player.json"));
-            Assert.Contains("\"equippedCue\": \"cue.power\"", saved);
-            Assert.Contains("\"gold\": 800", saved);
+            Assert.Contains("\"equippedCue\": \"cue.spin\"", saved);
+            Assert.Contains("\"gold\": 500", saved);
+
+            ToCard(play, 1);
+            play.Run("click Card_mrpool", "click Play_Normal", "frames 120");
+            Assert.Contains("Name  \"Spin Control\"", Tree(play, "AbilityBar"));
         }
 
         [Fact]
