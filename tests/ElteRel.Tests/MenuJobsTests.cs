@@ -256,6 +256,44 @@ namespace ElteRel.Tests
         }
 
         [Fact]
+        public void AMatchWonAgainstTheBotCountsOnTheDeviceBoardAndInTheDailyTasks()
+        {
+            using var play = Menu();
+            // A player whose card of the day, as the game draws it, holds a task one win on Normal finishes.
+            int seed = 1;
+            while (!DailyTasks.Draw(DailyTasks.Today, seed).Exists(t => t.Kind == DailyTaskKind.WinNormalOrHard)) seed++;
+            PlayerDataService.Mutate(d => { d.dailySeed = seed; d.dailyDay = ""; return true; });
+            var before = play.Run("frames 1", "click DailyButton", "tree DailyTasksPanel");
+            Assert.Contains("\"Beat Mr Pool on Normal or Hard\"", before);
+            Assert.Contains("0 of 3 collected today", before);
+
+            play.Run("click Back");
+            ToCard(play, 1);
+            // A player's run (the tasks don't count in unattended ones), with the bot's shots seeded.
+            GameSession.AutomatedRun = false;
+            UnityEngine.Random.InitState(5);
+            play.Run("click Card_mrpool", "click Play_Normal", "frames 60");
+            var game = Table.Game;
+            Table.UntilHumanTurn(play, game);
+            Table.WinFromHere(play, game);
+            Assert.Contains("You win!", Tree(play, "MatchResult"));
+            play.Run("click Main Menu", "frames 60");
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+
+            var after = play.Run("click DailyButton", "tree DailyTasksPanel");
+            Assert.True(System.Text.RegularExpressions.Regex.IsMatch(after, "Beat Mr Pool on Normal or Hard\"\\s*Count  \"1 / 1\""), after);
+            long gems = PlayerDataService.Data.premium;
+            Assert.True(gems >= 1 && gems == DailyTasks.DoneCount);
+            Assert.Contains(gems + " of 3 collected today", after);
+            Assert.Contains("\"" + gems + " <size=16><color=#B9A3E0>Gems", play.Run("click Back", "tree CurrencyBar"));
+            Assert.Contains("\"Daily task done: +1 Gem\"", play.Run("click BellButton", "tree NotificationsPanel"));
+
+            var board = play.Run("click Back", "click MoreButton", "click LeaderboardButton", "click ThisDevice", "tree Leaderboard");
+            Assert.Matches("Row 1[\\s\\S]*\"Player\"[\\s\\S]*\"1\"[\\s\\S]*\"1\"", board);
+            Assert.Contains("Won per level: Normal 1/1", board);
+        }
+
+        [Fact]
         public void TheBellListsReadsAndClearsNotifications()
         {
             using var play = Menu();
