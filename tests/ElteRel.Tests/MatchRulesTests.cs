@@ -73,8 +73,15 @@ namespace ElteRel.Tests
             p.Run("click Play the table as it lies", "frames 5");
             Assert.Equal((1, BallInHandZone.Kitchen), (g.CurrentPlayer, g.BallInHand));
 
+            // Carried, the ball rides over the felt under the pointer with its verdict under it.
             var start = g.CueBallPosition;
-            Assert.Contains("Behind the head string only", Table.Carry(p, g, new Vector2(1.2f, 0.5f)));
+            var over = Table.Screen(g, new Vector2(1.2f, 0.5f));
+            p.Run(Table.At(Table.Screen(g, start)), "down", Table.At(over), Table.At(over));
+            Assert.True(g.GetBallView(0).IsHeld);
+            Assert.Equal("Behind the head string only", Table.Text(p, "Verdict", "BallInHand"));
+            p.Run("up");
+            Assert.False(g.GetBallView(0).IsHeld);
+            Assert.Equal("Behind the head string only", Table.Text(p, "Verdict", "BallInHand"));
             Assert.Equal(start, g.CueBallPosition);
             Table.Carry(p, g, new Vector2(0.4f, 0.9f));
             Assert.True(g.CueBallPlacementConfirmed && g.CueBallPosition.x <= g.HeadStringX);
