@@ -24,6 +24,8 @@ namespace ElteRel.Tests
         public Play(string scene = null, params string[] args)
         {
             Engine.Reset();
+            // A new process finds no -runTests/-smoke argument: a test that made its run unattended doesn't leak it.
+            ElteRel.Game.GameSession.AutomatedRun = false;
             DataDir = Path.Combine(Path.GetTempPath(), "elterel-tests", Guid.NewGuid().ToString("N"));
             Engine.Logged += OnLogged;
             var all = new List<string> { "--data", DataDir };
