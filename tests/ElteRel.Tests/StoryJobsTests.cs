@@ -59,7 +59,7 @@ namespace ElteRel.Tests
             }
             if (until != null && until()) return null;
             var g = Game;
-            Assert.True(g.State == GameState.GameOver, $"{g.State} accepts {g.AcceptsHumanInput} human {g.IsHumanTurn} paused {g.Paused} frozen {g.Frozen} blocked {g.InputBlocked} bih {g.BallInHand} {g.CueBallPlacementConfirmed} smart {Cue.SmartShot.HasValue} call {g.PendingCall.IsSet} decision {g.PendingDecision?.Kind}/{g.PendingDecision?.Player} "
+            Assert.True(g.State == GameState.GameOver, $"{g.State} accepts {g.AcceptsHumanInput} human {g.IsHumanTurn} paused {g.Paused} frozen {g.Frozen} blocked {g.InputBlocked} bih {g.BallInHand} {g.CueBallPlacementConfirmed} smart {Cue.SmartShot.HasValue} call {g.PendingCall.IsSet} decision {g.PendingDecision?.Kind}/{g.PendingDecision?.Player} held {g.CueBallHeld} cue {g.IsBallActive(0)} {g.CueBallPosition} bot {Object.FindAnyObjectByType<PoolBot>().CurrentPhase} "
                 + play.Run("tree StatusText", "tree Toasts", "tree AimText", "tree DuelOverlay"));
             return play.Run("tree MatchResult");
         }
@@ -83,7 +83,7 @@ namespace ElteRel.Tests
 
         /// <summary>Smart Shot: the 8's pocket tapped when a call is due (the one Smart Shot pots it in, else the
         /// nearest), then a double tap on the cue ball.</summary>
-        static void SmartShot(Play play, PoolGameManager game)
+        internal static void SmartShot(Play play, PoolGameManager game)
         {
             if (game.Rules is IRulesHud hud && hud.CallRequired(game, 0) && !game.PendingCall.IsSet)
             {
@@ -157,7 +157,8 @@ namespace ElteRel.Tests
         public void TutorialGateThenChaptersIntroLevelCardsAndObjective()
         {
             using var play = new Play();
-            play.Run("frames 60", "click PlayOffline", "click Card_story", "frames 20", "click Card_story", "frames 5");
+            // Story Mode opened before the first-launch tour comes up.
+            play.Run("frames 3", "click PlayOffline", "click Card_story", "frames 20", "click Card_story", "frames 5");
             var gate = play.Run("tree Gate");
             Assert.Contains("Story Mode starts once you've played the tutorial", gate);
             Assert.Contains("Start Tutorial ▶", gate);
