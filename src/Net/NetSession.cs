@@ -859,13 +859,13 @@ namespace ElteRel.Net {
 
             if (Role == NetRole.Host)
             {
-                // Host: only the guest's disconnect matters. Mid-match it ends the match. Before
-                // that, the host keeps waiting and the code stays valid.
+                // Host: only the guest's disconnect matters. Mid-match (or after its goodbye ended
+                // it) it ends the match. Before that, the host keeps waiting and the code stays valid.
                 if (clientId != guestClientId) return;
                 guestClientId = ulong.MaxValue;
                 helloReceived = false;
                 PlayerCount = network ? network.ConnectedClientsIds.Count : 1;
-                if (Phase == NetPhase.InMatch || Phase == NetPhase.Connected)
+                if (Phase == NetPhase.InMatch || Phase == NetPhase.Connected || Phase == NetPhase.Ended)
                     EndMatch((string.IsNullOrEmpty(RemoteName) ? "Your opponent" : RemoteName) + " disconnected.");
                 else
                     SetPhase(NetPhase.WaitingForOpponent,
