@@ -179,21 +179,31 @@ namespace ElteRel.Tests
             PlayerProcess.Until(() => a.All.Contains(" joined match ") || b.All.Contains(" joined match "), 20, a, b);
             var host = a.All.Contains(" joined match ") ? a : b;
             var guest = host == a ? b : a;
-            PlayerProcess.Until(() => Online.Text(guest, "Headline").Length > 0, 15, a, b);
+            PlayerProcess.Until(() => Online.Text(guest, "Headline").Length > 0 && Online.Text(host, "Headline").Length > 0, 15, a, b);
+            // They play: the breaker breaks.
+            var breaker = Online.Text(host, "Headline") == "You break" ? host : guest;
+            string before = Online.Status(breaker);
+            breaker.Run(Online.Table(breaker).Shoot(1f));
+            PlayerProcess.Until(() => Online.Status(a) != before && Online.Status(a) == Online.Status(b), 20, a, b);
 
             // The guest walks out: the host keeps the match ended, reports its win and both see the result.
             guest.Run("click MenuButton", "frames 5", "click MainMenuButton", "click Leave");
             PlayerProcess.Until(() => Online.Text(host, "Headline", "RankedResult").Contains("VICTORY")
                                       && Online.Text(guest, "Headline", "RankedResult").Contains("DEFEAT"), 20, a, b);
-            Assert.StartsWith("816 ", Online.Text(host, "Elo", "RankedResult"));
+            // The rating counts up to its new value.
+            PlayerProcess.Until(() => Online.Text(host, "Elo", "RankedResult").StartsWith("816 ")
+                                      && Online.Text(guest, "Elo", "RankedResult").StartsWith("784 "), 10, a, b);
             Assert.Contains("+16 Elo", Online.Text(host, "Elo", "RankedResult"));
             Assert.Contains("-16 Elo", Online.Text(guest, "Elo", "RankedResult"));
 
             // The badge and the Elo board follow.
             host.Run("click Continue ▶", "click MainMenu", "frames 30");
             Assert.EndsWith("816", Online.Text(host, "Label", "RankBadge"));
-            host.Run("click MoreButton", "frames 5", "click LeaderboardButton", "frames 5", "click Tab_Elo");
-            PlayerProcess.Until(() => Online.Text(host, "Elo", "Row 2") == "784 Elo", 10, host);
+            host.Run("click MoreButton", "frames 5", "click LeaderboardButton");
+            Online.AwaitBoard(host);
+            host.Run("click Tab_Elo");
+            Online.AwaitBoard(host);
+            Assert.Equal("784 Elo", Online.Text(host, "Elo", "Row 2"));
             Assert.Equal("816 Elo", Online.Text(host, "Elo", "Row 1"));
         }
 
@@ -218,8 +228,8 @@ namespace ElteRel.Tests
             PlayerProcess.Until(() => Online.Text(winner, "Headline", "RankedResult").Contains("VICTORY")
                                       && Online.Text(loser, "Headline", "RankedResult").Contains("DEFEAT"), 20, a, b);
             Assert.Equal("R A T E D   G A M E", Online.Text(winner, "Eyebrow", "RankedResult"));
-            Assert.StartsWith("816 ", Online.Text(winner, "Elo", "RankedResult"));
-            Assert.StartsWith("784 ", Online.Text(loser, "Elo", "RankedResult"));
+            PlayerProcess.Until(() => Online.Text(winner, "Elo", "RankedResult").StartsWith("816 ")
+                                      && Online.Text(loser, "Elo", "RankedResult").StartsWith("784 "), 10, a, b);
 
             // The loser takes a picture; the winner reads the boards and the loser's profile from the server.
             string loserName = loser == a ? "anna" : "bert";
@@ -227,20 +237,21 @@ namespace ElteRel.Tests
             // The Basic pack's first picture, where the picker lays it out at 1920x1080.
             loser.Run("pointer 432 643", "down", "up", "frames 5");
             PlayerProcess.Until(() => !loser.Run("tree Preview").Contains("Initials"), 10, loser);
-            winner.Run("click Continue ▶", "click MainMenu", "frames 30", "click MoreButton", "frames 5", "click LeaderboardButton", "frames 5");
-            PlayerProcess.Until(() => Online.Text(winner, "Elo", "Row 1") == "1 win", 10, winner);
+            winner.Run("click Continue ▶", "click MainMenu", "frames 30", "click MoreButton", "frames 5", "click LeaderboardButton");
+            Online.AwaitBoard(winner);
+            Assert.Equal("1 win", Online.Text(winner, "Elo", "Row 1"));
             Assert.Equal(winner == a ? "anna" : "bert", Online.Text(winner, "Name", "Row 1"));
             Assert.Equal("", Online.Text(winner, "Elo", "Row 2"));
             winner.Run("click Tab_Ai");
-            PlayerProcess.Until(() => Online.Text(winner, "Text", "Tab_Ai") == "Wins vs AI" && winner.Run("tree RankedLeaderboard").Contains("You: "), 10, winner);
-            Assert.DoesNotContain("Row 1", winner.Run("tree RankedLeaderboard"));
+            Assert.Equal("You: not on this board yet. Finish a game against the AI while logged in.", Online.AwaitBoard(winner));
             winner.Run("click Tab_Elo");
-            PlayerProcess.Until(() => Online.Text(winner, "Elo", "Row 2") == "784 Elo", 10, winner);
+            Online.AwaitBoard(winner);
+            Assert.Equal("784 Elo", Online.Text(winner, "Elo", "Row 2"));
             Assert.Equal(loserName, Online.Text(winner, "Name", "Row 2"));
             Assert.DoesNotContain("Initials", winner.Run("tree Row 2"));
             winner.Run("click Row 2");
-            PlayerProcess.Until(() => winner.Run("tree ProfileScreen").Contains("RECENT RANKED GAMES"), 10, winner);
-            var profile = winner.Run("tree ProfileScreen");
+            PlayerProcess.Until(() => winner.Run("tree Profile").Contains("RECENT RANKED GAMES"), 10, winner);
+            var profile = winner.Run("tree Profile");
             Assert.Contains("\"vs  " + (winner == a ? "anna" : "bert") + "\"", profile);
             Assert.Contains("-16 Elo", profile);
         }
@@ -287,6 +298,7 @@ namespace ElteRel.Tests
             b.Run("click MenuButton", "frames 5", "click MainMenuButton", "click Leave", "frames 30");
             b.Quit();
             b.KeepData = true;
+            PlayerProcess.Until(() => a.Run("tree OnlineEndedCanvas").Contains("bert left the match."), 10, a);
             a.Run("click MainMenu", "frames 30", "click FriendsButton", "frames 10");
 
             // The chat is kept after a restart.
@@ -302,16 +314,16 @@ namespace ElteRel.Tests
             PlayerProcess.Until(() => !b2.Run("tree List").Contains("Friend anna"), 10, a, b2);
             a.Run("click Blocked", "frames 5");
             Assert.Contains("blocked: can't send you requests, invitations or messages", a.Run("tree List"));
-            a.Run("click Unblock", "frames 10");
-            Assert.Equal("Unblocked. Send a new friend request to be friends again.", Online.Text(a, "Notice"));
+            a.Run("click Unblock");
+            PlayerProcess.Until(() => Online.Text(a, "Notice") == "Unblocked. Send a new friend request to be friends again.", 10, a);
             b2.Run("click Add", "type AddInput anna");
             PlayerProcess.Until(() => b2.Run("tree List").Contains("AddFriend"), 10, b2);
             b2.Run("click AddFriend", "click Friends");
             PlayerProcess.Until(() => Online.Text(a, "Text", "Requests") == "Requests (1)", 10, a, b2);
             a.Run("click Requests", "frames 5", "click Accept", "frames 5", "click Friends");
             PlayerProcess.Until(() => b2.Run("tree List").Contains("Friend anna"), 10, a, b2);
-            a.Run("click Friend bert", "click RemoveFriend", "click RemoveFriend", "frames 5");
-            Assert.Equal("Friend removed.", Online.Text(a, "Notice"));
+            a.Run("click Friend bert", "click RemoveFriend", "click RemoveFriend");
+            PlayerProcess.Until(() => Online.Text(a, "Notice") == "Friend removed.", 10, a);
             PlayerProcess.Until(() => !b2.Run("tree List").Contains("Friend anna"), 10, a, b2);
         }
 
@@ -550,6 +562,13 @@ namespace ElteRel.Tests
 
         public static string Status(PlayerProcess p) => Text(p, "StatusText");
 
+        /// <summary>Waits for the global leaderboard to load; returns its "You:" line.</summary>
+        public static string AwaitBoard(PlayerProcess p)
+        {
+            PlayerProcess.Until(() => Text(p, "Status", "RankedLeaderboard") != "Loading the leaderboard…", 10, p);
+            return Text(p, "Text", "You");
+        }
+
         /// <summary>Plays until the 8 goes down (8-ball's quickest end): the breaker breaks, then whoever is to shoot
         /// shoots at the 8, or with ball in hand anywhere lays the cue ball behind it and pots it. Returns the winner.</summary>
         public static PlayerProcess PlayToTheEight(PlayerProcess breaker, PlayerProcess other)
@@ -585,7 +604,18 @@ namespace ElteRel.Tests
             throw new Xunit.Sdk.XunitException("The game didn't end: " + before);
         }
 
-        public static TableView Table(PlayerProcess p) => new TableView(p.Run("tree PoolGame"));
+        /// <summary>The table once the camera has come to rest (it moves in as a game starts).</summary>
+        public static TableView Table(PlayerProcess p)
+        {
+            var view = new TableView(p.Run("tree PoolGame"));
+            for (int i = 0; i < 60; i++)
+            {
+                var again = new TableView(p.Run("frames 5", "tree PoolGame"));
+                if (again.Pixels == view.Pixels) return again;
+                view = again;
+            }
+            throw new Xunit.Sdk.XunitException("The camera never came to rest.");
+        }
 
         /// <summary>The balls and pockets as the tree shows them (table metres and screen pixels), and the lines
         /// that shoot: a press just off the cue ball, dragged back along the aim.</summary>
@@ -594,6 +624,8 @@ namespace ElteRel.Tests
             const float Radius = 0.0441f, Grab = 0.105f, MaxPull = 0.35f, PowerCurve = 1.6f;
             public readonly Dictionary<string, Vector2> At = new Dictionary<string, Vector2>();
             public readonly string Text;
+            /// <summary>Where the pockets are on the screen.</summary>
+            public readonly string Pixels;
             readonly Vector2 origin, originPixels, scale;
 
             public TableView(string tree)
@@ -607,6 +639,7 @@ namespace ElteRel.Tests
                     if (!m.Groups[1].Value.StartsWith("Pocket")) text.Append(m.Value.Trim()).Append('\n');
                 }
                 Text = text.ToString();
+                Pixels = string.Join(" ", pixels.Where(p => p.Key.StartsWith("Pocket")).Select(p => p.Value.ToString()));
                 origin = At["Pocket_0"];
                 originPixels = pixels["Pocket_0"];
                 var span = At["Pocket_5"] - origin;
