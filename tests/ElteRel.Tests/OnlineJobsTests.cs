@@ -151,13 +151,16 @@ namespace ElteRel.Tests
         }
 
         [Fact]
-        public void LanHostAndJoinWithoutAServerAndTheNotLinkedMessageWithServerNone()
+        public void LanHostAndJoinWithoutAServerAThirdTurnedAwayAndTheNotLinkedMessageWithServerNone()
         {
             using var host = new PlayerProcess(null, "-server", "none", "-lanHost", "-netProfile", "lanA");
             using var guest = new PlayerProcess(null, "-server", "none", "-lanJoin", "127.0.0.1", "-netProfile", "lanB");
             PlayerProcess.Until(() => host.All.Contains(" joined match ") && guest.All.Contains("Joined match "), 20, host, guest);
             Assert.Contains("[ElteRel][Net] Hosting via LAN UDP port 7788", host.All);
             Assert.Contains("[ElteRel][Net] Joining LAN game at 127.0.0.1:7788", guest.All);
+            // A third player is turned away by the host's connection approval, with its reason.
+            using (var third = new PlayerProcess(null, "-server", "none", "-lanJoin", "127.0.0.1", "-netProfile", "lanC"))
+                PlayerProcess.Until(() => third.All.Contains("[warning] [ElteRel][Net] This game already has two players."), 20, host, guest, third);
 
             // The Unity Relay route this build isn't linked to.
             guest.Run("click MenuButton", "frames 5", "click MainMenuButton", "click Leave", "frames 30");
@@ -257,7 +260,7 @@ namespace ElteRel.Tests
         }
 
         [Fact]
-        public void FriendsFindRequestAcceptPresenceChatInviteBlockUnblockAndRemove()
+        public void FriendsFindRequestAcceptPresenceChatInvitesBlockUnblockAndRemove()
         {
             using var server = new GameServer();
             using var a = Online.Start(server, "fa");
@@ -290,8 +293,13 @@ namespace ElteRel.Tests
             PlayerProcess.Until(() => a.Run("tree Detail").Contains("\"hi anna\"") && a.Run("tree Detail").Contains("✓ delivered"), 10, both);
             Assert.Contains("[ElteRel][Social] Chat from anna: hello bert", b.All);
 
-            // An invitation, accepted on the other side: both land in one match.
+            // An invitation declined on the other side, then (after the game's 15 s between invitations) one accepted:
+            // both land in one match.
             a.Run("click InviteToGame");
+            PlayerProcess.Until(() => Online.Text(b, "Title", "Invitation") == "anna invites you to a game", 10, both);
+            b.Run("click DeclineInvite");
+            PlayerProcess.Until(() => a.Run("tree SocialOverlay").Contains("bert declined the invitation."), 10, both);
+            a.Run("frames 960", "click InviteToGame");
             PlayerProcess.Until(() => Online.Text(b, "Title", "Invitation") == "anna invites you to a game", 10, both);
             b.Run("click JoinInvite");
             PlayerProcess.Until(() => a.All.Contains(" joined match ") && b.All.Contains("Joined match "), 20, both);
@@ -485,6 +493,11 @@ namespace ElteRel.Tests
 
         /// <summary>Runs frames on every player, a quarter second at a time, until the condition holds.</summary>
         public static void Until(Func<bool> done, double seconds, params PlayerProcess[] players)
+            => Until(done, seconds, "wait 0.25", players);
+
+        /// <summary>Runs the step (a quarter second of frames, paced in real time or not) on every player until the
+        /// condition holds.</summary>
+        public static void Until(Func<bool> done, double seconds, string step, params PlayerProcess[] players)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
@@ -492,7 +505,7 @@ namespace ElteRel.Tests
                 if (clock.Elapsed.TotalSeconds > seconds)
                     throw new Xunit.Sdk.XunitException("Waited in vain. The players printed last:\n"
                         + string.Join("\n----\n", players.Select(p => p.All.Length > 3000 ? p.All.Substring(p.All.Length - 3000) : p.All)));
-                foreach (var p in players) p.Send("wait 0.25");
+                foreach (var p in players) p.Send(step);
                 foreach (var p in players) p.Run();
             }
         }
@@ -579,7 +592,7 @@ namespace ElteRel.Tests
             for (int shot = 0; shot < 14; shot++)
             {
                 PlayerProcess.Until(() => Status(breaker) != before && Status(other) == Status(breaker)
-                                          && (both.Any(p => Text(p, "AimText").StartsWith("Aim ")) || Status(breaker).Contains(" wins!")), 20, both);
+                                          && (both.Any(p => Text(p, "AimText").StartsWith("Aim ")) || Status(breaker).Contains(" wins!")), 20, "frames 15", both);
                 before = Status(breaker);
                 if (before.Contains(" wins!"))
                 {
