@@ -398,8 +398,13 @@ namespace ElteRel.Tests
 
         public GameServer(int port, params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameServer.dll"));
+            // Built beside the tests' own build, in stubs/GameServer/bin/CONFIGURATION/FRAMEWORK.
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            var build = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(root, "stubs", "GameServer", "bin", build.Parent.Name, build.Name, "GameServer.dll"));
             start.ArgumentList.Add("--port");
             start.ArgumentList.Add(port.ToString());
             foreach (string a in args) start.ArgumentList.Add(a);
@@ -437,7 +442,8 @@ namespace ElteRel.Tests
         public PlayerProcess(string dataDir, params string[] args)
         {
             DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "elterel-tests", Guid.NewGuid().ToString("N"));
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "player.dll"));
             start.ArgumentList.Add("--data");
             start.ArgumentList.Add(DataDir);
