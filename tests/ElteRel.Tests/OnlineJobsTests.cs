@@ -371,9 +371,8 @@ namespace ElteRel.Tests
         [Fact]
         public void ADeadCredentialLogsThePlayerOutAndFriendsAskForALogIn()
         {
-            int port;
-            var first = new GameServer();
-            port = first.Port;
+            using var first = new GameServer();
+            int port = first.Port;
             using var p = Online.Start(first, "dead");
             Online.SignUp(p, "anna");
             Online.SkipTutorial(p);
@@ -410,7 +409,7 @@ namespace ElteRel.Tests
             foreach (string a in args) start.ArgumentList.Add(a);
             process = Process.Start(start);
             string first = process.StandardOutput.ReadLine() ?? "";
-            var m = System.Text.RegularExpressions.Regex.Match(first, @"listening on 127\.0\.0\.1:(\d+)");
+            var m = Regex.Match(first, @"listening on 127\.0\.0\.1:(\d+)");
             if (!m.Success) throw new Xunit.Sdk.XunitException("The server didn't start: " + first + process.StandardError.ReadToEnd());
             Port = int.Parse(m.Groups[1].Value);
             process.StandardOutput.ReadToEndAsync();
@@ -600,6 +599,8 @@ namespace ElteRel.Tests
                 PlayerProcess.Until(() => Status(breaker) != before && Status(other) == Status(breaker)
                                           && (both.Any(p => Text(p, "AimText").StartsWith("Aim ")) || Status(breaker).Contains(" wins!")), 20, "frames 15", both);
                 before = Status(breaker);
+                // The shot came to rest the same on both sides.
+                Assert.Equal(Table(breaker).Text, Table(other).Text);
                 if (before.Contains(" wins!"))
                 {
                     return Text(breaker, "Winner", "MatchResult") == "You win!" ? breaker : other;
