@@ -180,7 +180,9 @@ namespace ElteRel.Player
         {
             if (!t.gameObject.activeSelf) return;
             var s = t.GetComponent<T>();
-            if (s && s.enabled && (t.name == what || Caption(s) == what)) found.Add(s);
+            // PARENT/NAME tells apart controls of one name in different rows.
+            if (s && s.enabled && (t.name == what || Caption(s) == what || (t.parent && t.parent.name + "/" + t.name == what)))
+                found.Add(s);
             for (int i = 0; i < t.childCount; i++) Collect(t.GetChild(i), what, found);
         }
 

@@ -1,9 +1,11 @@
+using System;
 using System.Linq;
 using ElteRel.Core;
 using ElteRel.Game;
 using ElteRel.Progression;
 using ElteRel.UI;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -33,9 +35,8 @@ namespace ElteRel.Tests
             foreach (var def in PhysicsProfile.Definitions)
             {
                 var slider = lab.Sliders[def.Id];
-                float value = Mathf.Lerp(slider.minValue, slider.maxValue, 0.4f);
-                slider.value = value;
-                play.Run("frames 1");
+                float value = Mathf.Round(Mathf.Lerp(slider.minValue, slider.maxValue, 0.4f) * 100f) / 100f;
+                play.Run(FormattableString.Invariant($"slide Row_{def.Id}/Slider {value}"));
                 Assert.Equal(value, def.Read(lab.Working), 3);
             }
             Assert.Contains("Custom", play.Run("tree Editing"));
@@ -49,8 +50,7 @@ namespace ElteRel.Tests
 
             play.Run("type Name Mine", "click Save");
             Assert.Equal("Mine", Assert.Single(PlayerDataService.Data.savedProfiles).name);
-            lab.Sliders["spinStrength"].value = 2f;
-            play.Run("click Save");
+            play.Run("slide Row_spinStrength/Slider 2", "click Save");
             Assert.Contains("Click Save again to overwrite", lab.LastMessage);
             Assert.NotEqual(2f, PlayerDataService.Data.FindProfile("Mine").spinStrength);
             play.Run("click Save");
