@@ -15,12 +15,13 @@ namespace ElteRel.Tests
     /// </summary>
     public class StoryDevTests
     {
-        /// <summary>The dev build of the player, made once a test run with the define given for that build only.</summary>
+        /// <summary>The dev build of the player, with the define given for that build only, into the checkout's own
+        /// obj/elterel-dev (so that two checkouts never build into one folder).</summary>
         static string DevPlayer()
         {
             var root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            var artifacts = Path.Combine(Path.GetTempPath(), "elterel-dev-build");
+            var artifacts = Path.Combine(root, "obj", "elterel-dev");
             var build = Dotnet("build", Path.Combine(root, "player", "player.csproj"), "--artifacts-path", artifacts,
                 "-p:DefineConstants=ELTEREL_DEV");
             using (var process = Process.Start(build))
