@@ -13,13 +13,18 @@ namespace ElteRel.Tests
     {
         static StageDirector Stage(PoolGameManager g) => g.GetComponent<StageDirector>();
 
-        /// <summary>The player's turns, each a soft shot at the nearest object ball, until the condition holds.</summary>
+        /// <summary>
+        /// The player's turns, each a soft shot at the nearest object ball, until the condition holds. The bot may
+        /// run the table first (its planner isn't seeded): the match then goes on with its next game.
+        /// </summary>
         static bool PlayTurnsUntil(Play p, PoolGameManager g, System.Func<bool> done, int turns = 10)
         {
-            for (int t = 0; t < turns && !done() && g.State != GameState.GameOver; t++)
+            for (int t = 0; t < turns && !done(); t++)
             {
+                if (g.State == GameState.GameOver) p.Run("click Continue Match ▶", "frames 10");
                 Table.UntilHumanTurn(p, g);
-                if (done() || g.State == GameState.GameOver) break;
+                if (done()) break;
+                if (g.State == GameState.GameOver) continue;
                 var target = Enumerable.Range(1, 15).Where(b => b != 8 && g.IsBallActive(b)).Select(b => g.GetBall(b).Position)
                     .OrderBy(b => (b - g.CueBallPosition).sqrMagnitude).First();
                 Table.Shoot(p, g, Table.Toward(g, 0, target), t == 0 && g.ShotCount == 0 ? 1f : 0.5f);
