@@ -39,7 +39,7 @@ namespace ElteRel.UI
         /// x and y are texel coordinates with row 0 at the bottom. inside is the antialiased
         /// coverage from 0 to 1. edge is the distance in pixels in from the outer edge.
         /// </summary>
-        private delegate Color Shader(int x, int y, float inside, float edge);
+        internal delegate Color Shader(int x, int y, float inside, float edge);
 
         public static Color PlateColor(Variant v) => v switch
         {
@@ -167,7 +167,7 @@ namespace ElteRel.UI
             }
         }
 
-        static Sprite RoundedSprite(string name, int size, int radius, Shader shade)
+        internal static Sprite RoundedSprite(string name, int size, int radius, Shader shade)
         {
             var tex = NewTexture(name, size, size, mips: false);
             var px = new Color32[size * size];
@@ -207,7 +207,7 @@ namespace ElteRel.UI
             return sprite;
         }
 
-        static Texture2D NewTexture(string name, int w, int h, bool mips)
+        internal static Texture2D NewTexture(string name, int w, int h, bool mips)
         {
             var tex = new Texture2D(w, h, TextureFormat.RGBA32, mips);
             tex.name = name;
