@@ -134,6 +134,10 @@ namespace ElteRel.Fx
                 if (inst.time >= inst.def.duration && inst.particles.Count == 0)
                 {
                     Finish(i);
+                    // A done callback may remove or append entries. Ids rise along the list, so
+                    // the next instance to step is the last one with a smaller id.
+                    i = Math.Min(i, active.Count);
+                    while (i > 0 && active[i - 1].id > inst.id) i--;
                     continue;
                 }
                 Apply(inst, dt);
