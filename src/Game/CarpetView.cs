@@ -79,7 +79,7 @@ namespace ElteRel.Game
                 ? ItemCatalog.Current.Carpet(stageCarpet)
                 : game.Mode == GameMode.Practice ? PracticeLocker.Carpet() : Shop.EquippedCarpet();
             string key = carpet != null ? carpet.id : "";
-            if (size == builtFor && key == builtCarpet && Field) return;
+            if (size == builtFor && key == builtCarpet && (Field || Room)) return;
             Apply(carpet);
         }
 
