@@ -147,6 +147,7 @@ namespace ElteRel.Game
                     BotPlanner.Plan? result = planner.Result;
                     if (!result.HasValue)
                     {
+                        plannedShotCount = -1; // allow a replan on a later frame
                         CurrentPhase = Phase.Idle;
                         break;
                     }
