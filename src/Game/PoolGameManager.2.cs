@@ -98,6 +98,8 @@ namespace ElteRel.Game
             if (world != null)
             {
                 world.Params = settings.physics;
+                world.Table = settings.table;
+                tableView.Build(settings, world.Pockets);
                 // The preview solver was built on the old table and physics. It is dropped and
                 // rebuilt lazily by PredictShot.
                 simulator?.Dispose();
