@@ -461,7 +461,7 @@ namespace ElteRel.Game.Stage {
             get {
                 if (crest) return crest;
                 return crest = Build("Crest", 128, 128, new Vector2(.5f, .5f), 128, (xp, yp) => {
-                    float x = xp, y = yp - 1;
+                    float x = xp, y = yp * 2 - 1;
                     float r = Mathf.Sqrt(x * x + y * y);
                     if (r > .98f) return Color.clear;
                     Color c = Oxblood * 1.1f;
@@ -486,7 +486,7 @@ namespace ElteRel.Game.Stage {
             get {
                 if (chair) return chair;
                 return chair = Build("Armchair", 112, 112, new Vector2(.5f, .5f), 112, (xp, yp) => {
-                    float u = xp, v = yp - 1;
+                    float u = xp, v = yp * 2 - 1;
                     // Rounded-rectangle distance. The half-height is .5 above centre and .66
                     // below, and the corner radius is .3 above and .18 below.
                     float dq = Mathf.Max(0, Mathf.Abs(u) - .62f), dv = Mathf.Max(0, Mathf.Abs(v) - (v > 0 ? .5f : .66f));
@@ -524,7 +524,7 @@ namespace ElteRel.Game.Stage {
             get {
                 if (wall) return wall;
                 return wall = Build("WallPanel", 128, 128, new Vector2(.5f, .5f), 128, (xp, yp) => {
-                    float x = xp, y = yp - 1;
+                    float x = xp, y = yp * 2 - 1;
                     float grain = Mathf.PerlinNoise(x * 3 + 7, y * 40) * .6f + Mathf.PerlinNoise(x * 9, y * 120) * .4f;
                     Color c = WalnutDark * (.85f + .4f * grain);
                     float ax = Mathf.Abs(x), ay = Mathf.Abs(y), dd = Mathf.Max(ax, ay);
