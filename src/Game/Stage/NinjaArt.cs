@@ -321,7 +321,7 @@ namespace ElteRel.Game.Stage
                         // coarse weave in the ground, a finer cross-hatch on top
                         float th = 0.88f + 0.14f * Mathf.PerlinNoise(x * 0.9f, y * 0.9f) + 0.05f * Mathf.PerlinNoise(x * 0.12f, y * 0.12f);
                         var col = Navy * 0.95f * th;
-                        float pitch = y * (S / (Mathf.Round(S / hex) * hex));
+                        float pitch = y * (Mathf.Round(S / hex) * hex / S);
                         float q = Mathf.Abs(Mathf.Repeat(pitch, hex) - hex * 0.5f);
                         float qu = x * 0.5f + pitch * 0.8660254f, qv = -x * 0.5f + pitch * 0.8660254f;
                         float qRhombus = Mathf.Max(q, Mathf.Max(Mathf.Abs(Mathf.Repeat(qu, hex) - hex * 0.5f), Mathf.Abs(Mathf.Repeat(qv, hex) - hex * 0.5f)));
