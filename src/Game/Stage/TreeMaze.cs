@@ -293,7 +293,12 @@ namespace ElteRel.Game.Stage
             {
                 l.body?.Destroy();
                 l.ghost?.Destroy();
+                foreach (var f in l.leaves)
+                    if (f.sr) Destroy(f.sr.gameObject);
             }
+            foreach (var m in motes)
+                if (m.sr) Destroy(m.sr.gameObject);
+            motes.Clear();
             if (game)
             {
                 game.Obstacles.Clear();
@@ -577,6 +582,7 @@ namespace ElteRel.Game.Stage
 
             // Hold the board while branches are still growing.
             game.HoldBoard(this, thinking && Moving);
+            if (!Moving) wasMoving = false;
 
             // The outlines pulse; the leaf preview pulses with them, a little stronger.
             float pulse = 0.24f + 0.1f * Mathf.Sin(Time.time * 3f);
