@@ -557,7 +557,7 @@ namespace ElteRel.Input
             // Captured before PutDownCueBall clears PlacementMoved.
             bool placed = PlacementMoved;
             bool doubleTap = DoubleTap.Release(screen, Time.unscaledTime);
-            PutDownCueBall(place: true);
+            PutDownCueBall(place: placed);
             if (!placed && doubleTap) TrySmartShot();   // a placement tap is never a double-tap otherwise
         }
 

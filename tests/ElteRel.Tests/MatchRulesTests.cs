@@ -53,8 +53,12 @@ namespace ElteRel.Tests
             Assert.StartsWith($"Foul by Player {shooter + 1}: wrong ball first (hit the {solid})", Table.Status(p));
             Assert.Equal((1 - shooter, BallInHandZone.Anywhere), (g.CurrentPlayer, g.BallInHand));
 
-            // Carried onto another ball it is refused and stays; carried past the head string it is placed.
+            // A tap on it places nothing; carried onto another ball it is refused and stays; carried past the head
+            // string it is placed.
             var start = g.CueBallPosition;
+            p.Run(Table.At(Table.Screen(g, start)), "down", "up", "frames 2");
+            Assert.Equal(BallInHandZone.Anywhere, g.BallInHand);
+            Assert.False(g.CueBallPlacementConfirmed);
             Assert.Contains("Touching another ball", Table.Carry(p, g, g.GetBall(solid).Position + new Vector2(0.02f, 0f)));
             Assert.Equal(start, g.CueBallPosition);
             Table.Carry(p, g, new Vector2(2.0f, 0.5f));
