@@ -74,6 +74,7 @@ namespace ElteRel.Net
             catch (EndOfStreamException) { throw new InvalidDataException("truncated message"); }
             catch (IOException ex)       { throw new InvalidDataException(ex.Message); }
             catch (ArgumentException ex) { throw new InvalidDataException(ex.Message); }
+            catch (FormatException ex)   { throw new InvalidDataException(ex.Message); }
         }
 
         /// <summary>
