@@ -124,7 +124,7 @@ namespace ElteRel.Net
             // Set to Idle before the await so Update stops polling at once.
             Set(Step.Idle, "");
             await Call(RankedClient.CancelAsync);
-            if (session && !session.IsConnected)
+            if (session)
                 session.Leave("cancelled");
         }
 
@@ -171,7 +171,7 @@ namespace ElteRel.Net
 
         void Apply(RankedClient.PollReply r)
         {
-            if (r == null)
+            if (r == null || !Active)
                 return;
             switch (r.state)
             {
