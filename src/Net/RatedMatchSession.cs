@@ -171,7 +171,8 @@ namespace ElteRel.Net
                     // unscaled time passes 70.
                     if (Time.unscaledTime - registeredAt > RegisterSeconds) { Current = Step.Unrated; break; }
                     nextPoll = Time.unscaledTime + 2f;
-                    Call(async () => Apply(await RankedClient.JoinGameAsync(Key)));
+                    string joinKey = Key;
+                    Call(async () => { var reply = await RankedClient.JoinGameAsync(joinKey); if (joinKey == Key) Apply(reply); });
                     break;
 
                 case Step.Playing:
@@ -187,8 +188,9 @@ namespace ElteRel.Net
                         else
                         {
                             string match = MatchId;
+                            string forfeitKey = Key;
                             Current = Step.Reporting;
-                            Call(async () => Finish(await RankedClient.ForfeitAsync(match)));
+                            Call(async () => { var result = await RankedClient.ForfeitAsync(match); if (forfeitKey == Key) Finish(result); });
                         }
                     }
                     nextPoll = Time.unscaledTime + 1f;
@@ -198,7 +200,8 @@ namespace ElteRel.Net
                     nextPoll = Time.unscaledTime + 3f;
                     // MatchId and WinnerId are read afresh on each 3-second poll, until Finish
                     // receives a reply that isn't "waiting".
-                    Call(async () => Finish(await RankedClient.ResultAsync(MatchId, WinnerId)));
+                    string reportKey = Key;
+                    Call(async () => { var result = await RankedClient.ResultAsync(MatchId, WinnerId); if (reportKey == Key) Finish(result); });
                     break;
             }
         }
