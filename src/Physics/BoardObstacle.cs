@@ -50,6 +50,7 @@ namespace ElteRel.Physics
         private bool[] lastActive = System.Array.Empty<bool>();
         private BallState[] states = System.Array.Empty<BallState>();
         private readonly List<int> unpocketed = new List<int>();
+        private BoardObstacles copiedFrom;
 
         public float Restitution = 0.7f;
         public float Grip = 0.94f;
@@ -98,7 +99,7 @@ namespace ElteRel.Physics
             // A clear over nothing is no change: rebuilding would bump
             // Version every iteration of a per-frame caller and force the
             // renderer to repaint shapes that never moved.
-            if (baseItems.Count == 0) return;
+            if (baseItems.Count == 0 && copiedFrom == null) return;
             baseItems.Clear();
             Rebuild();
         }
@@ -154,6 +155,7 @@ namespace ElteRel.Physics
             items.AddRange(baseItems);
             foreach (var layer in layers) items.AddRange(layer.items);
             Version++;
+            copiedFrom = null;
         }
 
         /// <summary>
@@ -161,7 +163,7 @@ namespace ElteRel.Physics
         /// another's.
         /// </summary>
         /// <remarks>
-        /// Skipped when the version and count already match, so a caller
+        /// Skipped when the same source's version and count already match, so a caller
         /// copying every frame does not copy identical shapes again.
         /// </remarks>
         public void CopyFrom(BoardObstacles other)
@@ -169,12 +171,13 @@ namespace ElteRel.Physics
             if (other == null) { Clear(); return; }
             // Only the combined shape is copied. This set's own base and layers stay as they were,
             // so a later Rebuild here replaces the copied shape.
-            if (other.Version == Version && other.items.Count == items.Count) return;
+            if (other == copiedFrom && other.Version == Version && other.items.Count == items.Count) return;
             items.Clear();
             items.AddRange(other.items);
             Restitution = other.Restitution;
             Grip = other.Grip;
             Version = other.Version;
+            copiedFrom = other;
         }
 
         /// <summary>Nearest distance from a point to any obstacle.</summary>
