@@ -101,10 +101,15 @@ namespace ElteRel.Progression
             {
                 // Unreadable. If there was an error distinguish a genuine
                 // first run from a real read failure (permissions, IO).
-                if (readError != null) LoadWarning = "Your save could not be read (" + readError + "). Starting a new profile.";
+                if (readError != null)
+                {
+                    LoadWarning = "Your save could not be read (" + readError + "). Starting a new profile.";
+                    // The existing save may still be valid, so this session must not overwrite it.
+                    readOnly = true;
+                }
                 data = Defaults.CreateNew();
-                // The new document is persisted at once, so the next boot reads it instead of
-                // creating another one.
+                // On a genuine first run the new document is persisted at once, so the next boot
+                // reads it instead of creating another one.
                 TrySave();
                 return;
             }

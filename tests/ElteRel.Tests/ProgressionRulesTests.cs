@@ -54,6 +54,25 @@ namespace ElteRel.Tests
         }
 
         [Fact]
+        public void SaveThatCannotBeReadIsLeftAsItIs()
+        {
+            using var play = new Play();
+            Wallet.GrantGold(300, "test");
+            string saved = File.ReadAllText(SaveFile(play));
+
+            // Another program holds the file: this session starts fresh and writes nothing over it.
+            using (new FileStream(SaveFile(play), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                PlayerDataService.Reload();
+                Assert.Contains("could not be read", PlayerDataService.LoadWarning);
+                Wallet.GrantGold(100, "test");
+            }
+            Assert.Equal(saved, File.ReadAllText(SaveFile(play)));
+            PlayerDataService.Reload();
+            Assert.Equal(300, PlayerDataService.Data.gold);
+        }
+
+        [Fact]
         public void SaveFromANewerBuildIsUsedButNeverOverwritten()
         {
             using var play = new Play();
