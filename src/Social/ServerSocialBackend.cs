@@ -95,6 +95,7 @@ namespace ElteRel.Social
             // SocialException.
             await Run(SyncAsync);
             Ready = true;
+            stopped = false;
             // Not awaited: the loop runs in the background until Stop is called or play mode ends.
             Loop();
         }
