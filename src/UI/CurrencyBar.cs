@@ -45,6 +45,7 @@ namespace ElteRel.UI
             }
 
             cb.warningText = UiKit.Label("Warning", rt, "", 16, TextAnchor.UpperRight, new Color(1f, 0.72f, 0.55f), FontStyle.Italic);
+            cb.warningText.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
             // The warning hangs below the bar: from 6 to 48 px under it, and from 300 px left of
             // its left edge to its right edge.
             UiKit.Anchor(cb.warningText.rectTransform, new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(-300f, -48f), new Vector2(0f, -6f));
