@@ -653,9 +653,9 @@ namespace ElteRel.UI
 
         private void RetryOrLogIn()
         {
-            // With a server and no account this button opens log-in. Otherwise it retries the
-            // connection.
-            if (NetSession.HasServer && !AccountClient.LoggedIn) OpenAccountScreen();
+            // When a log-in is needed (the same test Refresh uses for the caption) this button
+            // opens log-in. Otherwise it retries the connection.
+            if (((hub && hub.Directory != null) || (NetSession.HasServer && !UgsServices.IsLinked)) && !AccountClient.LoggedIn) OpenAccountScreen();
             else if (hub) hub.ConnectAsync();
         }
         private void OpenAccountScreen() { var menu = UnityEngine.Object.FindAnyObjectByType<MainMenu>(); if (menu) menu.OpenAccount(AccountScreen.Mode.LogIn); }
