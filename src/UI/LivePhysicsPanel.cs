@@ -164,6 +164,7 @@ namespace ElteRel.UI
         {
             // The preset is cloned so that slider edits change only the working copy, never the
             // shared preset.
+            if (!game || game.SettingsLocked) return;
             Profile = preset.Clone();
             Push();
             Refresh();
