@@ -1192,9 +1192,11 @@ namespace ElteRel.UI
         public bool PlayStory(StoryChapter chapter, StoryLevel level)
         {
             if (IsStarting || !StoryProgress.IsUnlocked(chapter, level)) return false;
-            // IsStarting blocks every open and start method of the menu from this point on.
+            // IsStarting blocks every open and start method of the menu once the level has started.
             IsStarting = true;
-            return StoryProgress.Play(chapter, level);
+            bool started = StoryProgress.Play(chapter, level);
+            if (!started) IsStarting = false;
+            return started;
         }
 
         /// <summary>Plays one story level without recording progress; only while dev testing is allowed.</summary>
