@@ -239,6 +239,7 @@ namespace ElteRel.UI
         private Button more;
         private int total;
         private bool loading;
+        private int generation;
         private ProfileScreen profile;
         private readonly System.Collections.Generic.List<RankedClient.Entry> entries = new System.Collections.Generic.List<RankedClient.Entry>();
 
@@ -354,6 +355,8 @@ namespace ElteRel.UI
             entries.Clear();
             total = 0;
             UiKit.Clear(list);
+            generation++;
+            loading = false;
             _ = Load(0);
         }
 
@@ -364,10 +367,11 @@ namespace ElteRel.UI
 
         private async Task Load(int offset)
         {
-            // Only one load runs at a time. A call made while one is in flight returns at once and
-            // fetches nothing.
+            // Only one page load runs at a time. A "Load more" made while one is in flight returns
+            // at once and fetches nothing; a Reload supersedes any load in flight.
             if (loading) return;
             loading = true;
+            int gen = generation;
             SetStatus("Loading the leaderboard…");
 
             try
@@ -397,7 +401,7 @@ namespace ElteRel.UI
                 }
 
                 // The board might have switched while this was in flight; don't clobber.
-                if (board != Current) return;
+                if (board != Current || gen != generation) return;
 
                 total = reply.total;
                 foreach (var e in reply.entries)
@@ -429,13 +433,16 @@ namespace ElteRel.UI
 
                 if (DevMode.IsActive) you.text += "   <color=#FF8A7A>DEV PREVIEW (simulated players, not the real leaderboard)</color>";
             }
-            catch (AccountException e) { SetStatus("Couldn't load the leaderboard: " + e.Message); }
+            catch (AccountException e) { if (gen == generation) SetStatus("Couldn't load the leaderboard: " + e.Message); }
             finally
             {
-                loading = false;
-                // "Load more" shows only while fewer rows are loaded than the server total. For
-                // example, with a total of 120, 100 loaded rows keep it visible and 120 hide it.
-                if (more) more.gameObject.SetActive(entries.Count < total);
+                if (gen == generation)
+                {
+                    loading = false;
+                    // "Load more" shows only while fewer rows are loaded than the server total. For
+                    // example, with a total of 120, 100 loaded rows keep it visible and 120 hide it.
+                    if (more) more.gameObject.SetActive(entries.Count < total);
+                }
             }
         }
 
