@@ -79,7 +79,7 @@ namespace ElteRel.Physics
             /// </summary>
             public Vector2 At(int step, int ball) => Positions[Mathf.Clamp(step, 0, Steps - 1) * Balls + ball];
             public bool ActiveAt(int step, int ball) => Active[Mathf.Clamp(step, 0, Steps - 1) * Balls + ball];
-            public readonly List<(int pocket, int ball, float time)> Pocketed = new();
+            public readonly List<(int ball, int pocket, float time)> Pocketed = new();
             /// <summary>
             /// Contact times are the end of the step in which the contact was seen: (step + 1) *
             /// dt.

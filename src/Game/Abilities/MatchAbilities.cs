@@ -966,7 +966,7 @@ namespace ElteRel.Game.Abilities
             anchorForecast = anchorSim.Predict(Mathf.Max(game.Settings.fixedTimeStep, 0.0001f), 2.5f, anchorForecast);
             bool scratching = false;
             foreach (var pocketed in anchorForecast.Pocketed)
-                if (pocketed.Item1 == 0) scratching = true;
+                if (pocketed.ball == 0) scratching = true;
             // A miss means all three hold: no ball touched so far, none touched in the forecast
             // (infinite first-contact time), and the cue ball slower than 1.2.
             bool missing = game.CurrentShot != null && game.CurrentShot.FirstContactBall < 0
