@@ -55,11 +55,11 @@ namespace ElteRel.UI.Story
             if (pending.Count == 0) return false;
             // Dropping leftover lines means a reopen starts fresh.
             queue.Clear();
-            foreach (var (chapter, level, source) in pending)
+            foreach (var (chapter, level, mentor) in pending)
             {
-                var mentor = StoryCatalog.Current.Character(chapter.characterId);
+                var source = StoryCatalog.Current.Character(chapter.characterId);
                 foreach (var line in level.afterword)
-                    queue.Enqueue((level, source, mentor, line));
+                    queue.Enqueue((level, mentor, source, line));
                 // Marked seen as soon as queued, so skipping or closing early still counts it. A
                 // level with no afterword lines is marked too.
                 StoryProgress.MarkSeen(StoryProgress.AfterwordKey(level));
