@@ -69,12 +69,12 @@ namespace ElteRel.Core {
       bool stripe = kind == BallKind.Stripe;
       // A 6 and a 9 get an underline, and their glyph is raised by a tenth of its height to make
       // room for it.
-      bool double6poke = number == 6 || number == 9;
+      bool underlined = number == 6 || number == 9;
       float texel = 2f * Mathf.PI / Width;
       // One texel is 2π/512 ≈ 0.01227 rad at the equator, so the circle is about 68.4 texels
       // across and the glyph about 38.3 texels tall.
       float glyphHeight = 2f * CircleAngle / texel * GlyphHeightFraction;
-      float glyphCentreY = Height * 0.5f + (double6poke ? glyphHeight * 0.1f : 0f);
+      float glyphCentreY = Height * 0.5f + (underlined ? glyphHeight * 0.1f : 0f);
       var pixels = new Color[Width * Height];
       for (int y = 0; y < Height; y++) {
         float lat = ((y + 0.5f) / Height - 0.5f) * Mathf.PI;
@@ -94,7 +94,7 @@ namespace ElteRel.Core {
             float lon = Mathf.Acos(Mathf.Clamp(Mathf.Abs(dir.z), -1f, 1f));
             float inCircle = Mathf.Clamp01((CircleAngle - lon) / texel + 0.5f);
             px = Color.Lerp(px, White, inCircle);
-            if (double6poke && IsUnderline(x, y, glyphHeight, glyphCentreY)) px = Ink;
+            if (underlined && IsUnderline(x, y, glyphHeight, glyphCentreY)) px = Ink;
           }
           pixels[y * Width + x] = px;
         }
