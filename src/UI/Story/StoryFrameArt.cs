@@ -214,14 +214,14 @@ namespace ElteRel.UI.Story
                 if (shadow)
                 {
                     // A row of thin silver arcs.
-                    var _dx = Mathf.Repeat(t, 11f) - 5.5f;
+                    var arcX = Mathf.Repeat(t, 11f) - 5.5f;
                     // Arc centres sit every 11 px along the edge at d = 47 with radius 5. Only the
-                    // half with _dy > 0, the half further in from the outer edge, is drawn, with a
+                    // half with arcY > 0, the half further in from the outer edge, is drawn, with a
                     // stroke 0.7 px either side of the circle.
-                    var _dy = d - 47f;
-                    var _r = Mathf.Abs(Mathf.Sqrt(_dx * _dx + _dy * _dy) - 5f);
-                    if (_r < 0.7f && _dy > 0f)
-                        fill = Color.Lerp(fill, Silver(0.75f), 0.6f * (1f - _r / 0.7f));
+                    var arcY = d - 47f;
+                    var fromArc = Mathf.Abs(Mathf.Sqrt(arcX * arcX + arcY * arcY) - 5f);
+                    if (fromArc < 0.7f && arcY > 0f)
+                        fill = Color.Lerp(fill, Silver(0.75f), 0.6f * (1f - fromArc / 0.7f));
                 }
                 // Tested before frontier because nautical frames also pass frontier. The else-if
                 // puts anchors in place of the Frontier stars rather than on top of them.
@@ -230,27 +230,27 @@ namespace ElteRel.UI.Story
                     // Anchors repeat every 24 px along the edge. Each is centred in its cell and
                     // on d = 51, the middle of the 44–58 panel, with coordinates in units of 5.6
                     // px.
-                    int _pi = Mathf.FloorToInt(t / 24f);
-                    float _px = (t - (_pi + 0.5f) * 24f) / 5.6f;
-                    float _py = (d - 51f) / 5.6f;
-                    fill = Color.Lerp(fill, Brass(0.75f), RuneArt.Anchor(_px, _py, 1f / 5.6f) * 0.75f);
+                    int cell = Mathf.FloorToInt(t / 24f);
+                    float cellX = (t - (cell + 0.5f) * 24f) / 5.6f;
+                    float cellY = (d - 51f) / 5.6f;
+                    fill = Color.Lerp(fill, Brass(0.75f), RuneArt.Anchor(cellX, cellY, 1f / 5.6f) * 0.75f);
                 }
                 else if (frontier)
                 {
-                    int _pi = Mathf.FloorToInt(t / 22f);
-                    float _px = (t - (_pi + 0.5f) * 22f) / 5.2f;
-                    float _py = (d - 51f) / 5.2f;
-                    fill = Color.Lerp(fill, Brass(0.7f), RuneArt.Star(_px, _py, 1f / 5.2f, 0.42f) * 0.7f);
+                    int cell = Mathf.FloorToInt(t / 22f);
+                    float cellX = (t - (cell + 0.5f) * 22f) / 5.2f;
+                    float cellY = (d - 51f) / 5.2f;
+                    fill = Color.Lerp(fill, Brass(0.7f), RuneArt.Star(cellX, cellY, 1f / 5.2f, 0.42f) * 0.7f);
                 }
                 if (wizard)
                 {
-                    int _pi = Mathf.FloorToInt(t / 22f);
-                    float _px = (t - (_pi + 0.5f) * 22f) / 5.2f;
-                    float _py = (d - 51f) / 5.2f;
-                    // Even cells get a star and odd cells a glyph. _pi / 2 numbers the glyph cells
+                    int cell = Mathf.FloorToInt(t / 22f);
+                    float cellX = (t - (cell + 0.5f) * 22f) / 5.2f;
+                    float cellY = (d - 51f) / 5.2f;
+                    // Even cells get a star and odd cells a glyph. cell / 2 numbers the glyph cells
                     // 0, 1, 2 for cells 1, 3, 5.
-                    var mark = _pi % 2 == 0
-                                 ? RuneArt.Star(_px, _py, 1f / 5.2f, 0.42f) : RuneArt.Glyph(_pi / 2, _px, _py, 0.17f, 1f / 5.2f);
+                    var mark = cell % 2 == 0
+                                 ? RuneArt.Star(cellX, cellY, 1f / 5.2f, 0.42f) : RuneArt.Glyph(cell / 2, cellX, cellY, 0.17f, 1f / 5.2f);
                     fill = Color.Lerp(fill, metal(0.7f), mark * 0.75f);
                 }
             }
@@ -317,11 +317,11 @@ namespace ElteRel.UI.Story
             }
             for (var i = 0; i < 6; i++)
             {
-                var _phi = Mathf.PI / 2 + i * Mathf.PI / 3f;
+                var angle = Mathf.PI / 2 + i * Mathf.PI / 3f;
                 // Balls sit at 0.86r with radius 0.15r, so they reach about 1.01r and stay inside
                 // the r + 2 cut-off.
-                var _tip = new Vector2(Mathf.Cos(_phi), Mathf.Sin(_phi)) * r * 0.86f;
-                var ball = (p - _tip).magnitude;
+                var centre = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * r * 0.86f;
+                var ball = (p - centre).magnitude;
                 if (ball < r * 0.15f)
                 {
                     var b = Brass(0.55f + 0.45f * (1f - ball / (r * 0.15f)));
