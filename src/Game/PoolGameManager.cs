@@ -27,7 +27,7 @@ namespace ElteRel.Game
         /// pref, reads as Standard.
         /// </summary>
         public static FriendDifficulty Sanitize(int value)
-            => value < 0 || value > 3 ? FriendDifficulty.Standard : (FriendDifficulty)(byte)value;
+            => value < 0 || value > 3 ? FriendDifficulty.Standard : (FriendDifficulty)value;
         public static readonly FriendDifficulty[] Choices =
         {
             FriendDifficulty.Easy,
