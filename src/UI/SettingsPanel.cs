@@ -22,7 +22,7 @@ namespace ElteRel.UI
         // The settings asset (kept for the scene builder; the panel no longer edits physics).
         [Tooltip("The settings asset (kept for the scene builder; the panel no longer edits physics).")]
         public PoolSettings settings;
-        const float DefaultVolume = 0.8f;
+        const float DefaultVolume = AudioPrefs.DefaultEffectsVolume;
 
         [Header("Legacy physics rows (hidden; physics lives in ElteRel Labs)")]
         public Slider maxShotSpeed;
