@@ -171,8 +171,7 @@ namespace ElteRel.Net
                     // unscaled time passes 70.
                     if (Time.unscaledTime - registeredAt > RegisterSeconds) { Current = Step.Unrated; break; }
                     nextPoll = Time.unscaledTime + 2f;
-                    string joinKey = Key;
-                    Call(async () => { var reply = await RankedClient.JoinGameAsync(joinKey); if (joinKey == Key) Apply(reply); });
+                    Call(() => RankedClient.JoinGameAsync(Key), Apply);
                     break;
 
                 case Step.Playing:
@@ -188,9 +187,8 @@ namespace ElteRel.Net
                         else
                         {
                             string match = MatchId;
-                            string forfeitKey = Key;
                             Current = Step.Reporting;
-                            Call(async () => { var result = await RankedClient.ForfeitAsync(match); if (forfeitKey == Key) Finish(result); });
+                            Call(() => RankedClient.ForfeitAsync(match), Finish);
                         }
                     }
                     nextPoll = Time.unscaledTime + 1f;
@@ -200,8 +198,7 @@ namespace ElteRel.Net
                     nextPoll = Time.unscaledTime + 3f;
                     // MatchId and WinnerId are read afresh on each 3-second poll, until Finish
                     // receives a reply that isn't "waiting".
-                    string reportKey = Key;
-                    Call(async () => { var result = await RankedClient.ResultAsync(MatchId, WinnerId); if (reportKey == Key) Finish(result); });
+                    Call(() => RankedClient.ResultAsync(MatchId, WinnerId), Finish);
                     break;
             }
         }
@@ -233,12 +230,18 @@ namespace ElteRel.Net
 
         /// <summary>
         /// Errors are logged, never thrown into Update. busy is cleared in finally, so a failed
-        /// call can't stop polling.
+        /// call can't stop polling. A reply that arrives once the next game has begun is dropped,
+        /// so it never lands on that game.
         /// </summary>
-        async Task Call(Func<Task> f)
+        async Task Call<T>(Func<Task<T>> request, Action<T> apply)
         {
             busy = true;
-            try { await f(); }
+            string key = Key;
+            try
+            {
+                T reply = await request();
+                if (key == Key) apply(reply);
+            }
             catch (AccountException e)
             {
                 Debug.LogWarning($"[ElteRel][Rated] {e.Message}");
