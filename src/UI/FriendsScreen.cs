@@ -273,10 +273,7 @@ namespace ElteRel.UI
                 SocialState.Ready => hub.LiveConnection ? "Connected." : "Live updates interrupted. Reconnecting…",
                 _ => "Not connected.",
             };
-            // A log-in is needed when friends go through the ElteRel account server: a directory
-            // exists, or a server is set with no Unity Gaming Services link. This applies only
-            // while no account is logged in.
-            bool needsLogin = (hub.Directory != null || (NetSession.HasServer && !UgsServices.IsLinked)) && !AccountClient.LoggedIn;
+            bool needsLogin = NeedsLogIn;
             RetryButton.gameObject.SetActive(hub.State == SocialState.Error || needsLogin);
             UiKit.SetCaption(RetryButton, needsLogin ? "Log In / Sign Up" : "Retry");
             // The log-in prompt replaces the status text, except while connecting, so
@@ -653,11 +650,19 @@ namespace ElteRel.UI
 
         private void RetryOrLogIn()
         {
-            // When a log-in is needed (the same test Refresh uses for the caption) this button
-            // opens log-in. Otherwise it retries the connection.
-            if (((hub && hub.Directory != null) || (NetSession.HasServer && !UgsServices.IsLinked)) && !AccountClient.LoggedIn) OpenAccountScreen();
+            // When a log-in is needed (what the caption says) this button opens log-in. Otherwise
+            // it retries the connection.
+            if (NeedsLogIn) OpenAccountScreen();
             else if (hub) hub.ConnectAsync();
         }
+
+        /// <summary>
+        /// A log-in is needed when friends go through the ElteRel account server: a directory
+        /// exists, or a server is set with no Unity Gaming Services link. This applies only while
+        /// no account is logged in.
+        /// </summary>
+        private bool NeedsLogIn =>
+            ((hub && hub.Directory != null) || (NetSession.HasServer && !UgsServices.IsLinked)) && !AccountClient.LoggedIn;
         private void OpenAccountScreen() { var menu = UnityEngine.Object.FindAnyObjectByType<MainMenu>(); if (menu) menu.OpenAccount(AccountScreen.Mode.LogIn); }
 
         private void BlockedRow(SocialRelation r)
