@@ -21,7 +21,7 @@ namespace ElteRel.Tests
         {
             for (int t = 0; t < turns && !done(); t++)
             {
-                if (g.State == GameState.GameOver) p.Run("click Continue Match ▶", "frames 10");
+                if (g.State == GameState.GameOver) p.Run("click Continue", "frames 10");
                 Table.UntilHumanTurn(p, g);
                 if (done()) break;
                 if (g.State == GameState.GameOver) continue;
