@@ -450,10 +450,9 @@ namespace ElteRel.UI
 
         bool SceneReady()
         {
-            // The 8 s cap is counted from Show but only checked once a scene has loaded, so no
-            // load event means no fade.
-            if (readyAt < 0f) return false;
+            // The 8 s cap is counted from Show and holds even when no load event follows.
             if (Time.unscaledTime - shownAt > MaxHold) return true;   // something failed to lead
+            if (readyAt < 0f) return false;
             var gm = FindAnyObjectByType<PoolGameManager>();
             // A manager that has not finished initialising holds the screen, up to the 8 s cap
             // above.

@@ -198,6 +198,13 @@ namespace ElteRel.Tests
             Assert.False(LoadingScreen.Instance.IsShowing);
             // The menu comes back on the card last played.
             Assert.Contains("Try any shot you like", Tree(play, "Guide"));
+
+            // A scene change announced with no load after it still fades within the 8 s cap.
+            LoadingScreen.Instance.Show("Main", "Practice");
+            play.Run("frames 470");
+            Assert.True(LoadingScreen.Instance.IsShowing);
+            play.Run("frames 40");
+            Assert.False(LoadingScreen.Instance.IsShowing);
         }
 
         [Fact]
